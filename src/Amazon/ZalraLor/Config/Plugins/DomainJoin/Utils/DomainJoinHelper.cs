@@ -1,0 +1,722 @@
+namespace Amazon.ZalraLor.Config.Plugins.DomainJoin.Utils
+{
+    using System;
+    using System.Collections.Generic;
+    using System.IO;
+    using System.Linq;
+    using System.Management;
+    using System.Net;
+    using System.Net.NetworkInformation;
+    using System.Runtime.InteropServices;
+    using System.Threading;
+    using System.Web.Security;
+    using Amazon.ZalraLor.Config.Contracts;
+    using Amazon.ZalraLor.Config.Impl;
+    using Amazon.ZalraLor.Config.Plugins.DomainJoin.Model;
+    using Heijden.DNS;
+    using Microsoft.Win32;
+
+    /// <summary>
+    ///     Methos that do the actual domain join for windows System
+    /// </summary>
+    public class DomainJoinHelper : IDomainJoinHelper
+    {
+        private readonly ILogger log;
+        /// <summary>
+        /// The pause between join attempts, applied only after a code listed in retryExitCodes.
+        /// </summary>
+        private const int RetryTimeoutMilliseconds = 500;
+        /// <summary>
+        /// This key holds the name the machine will use after the next restart, so it shows a
+        /// pending rename that Environment.MachineName does not.
+        /// </summary>
+        private const string ComputerNameRegKey = @"SYSTEM\CurrentControlSet\Control\ComputerName\ComputerName";
+
+        /// <summary>
+        /// Returns a Win32 error code, zero on success. The JoinOptions values are passed as one
+        /// integer, so they must keep the numbers netapi32 expects.
+        /// </summary>
+        [DllImport("netapi32.dll", CharSet = CharSet.Unicode)]
+        private static extern uint NetJoinDomain(
+            string lpServer, // the target for this method. usually local machine
+            string lpDomain, // the domain name 
+            string lpAccountOu, // the OU, can be null if the machine should be placed into the default "COMPUTERS" domain
+            string lpAccount, // The account that is needed to join the domain. this is the Managed AD Admin
+            string lpPassword, // password of the managed AD Admin.
+            JoinOptions nameType);
+
+        /// <summary>
+        /// Returns false on failure. The enum argument is passed as its integer value, so
+        /// ComputerNameFormatEnum must keep its numbering.
+        /// </summary>
+        [DllImport("kernel32.dll", CharSet = CharSet.Auto)]
+        private static extern bool SetComputerNameEx(ComputerNameFormatEnum nameType, string lpBuffer);
+
+        /// <summary>
+        /// Creates instance of DomainJoinHelper.
+        /// </summary>
+        /// <param name="log"></param>
+        public DomainJoinHelper(ILogger log)
+        {
+            this.log = log;
+        }
+
+        /// <summary>
+        ///     Tries to use the NetJoinDomain function to join machine to the domain provided.
+        /// </summary>
+        /// <param name="localServerName">The name of the server. Normally its local machine name</param>
+        /// <param name="domainToJoin">The name of the domain.</param>
+        /// <param name="accountOrganizationalUnit">The account ou.</param>
+        /// <param name="password">The password.</param>
+        /// <returns>
+        ///     a populated list of REturns error code which corresponds to:
+        ///     http://msdn.microsoft.com/en-us/library/windows/desktop/ms681382%28v=vs.85%29.aspx
+        /// </returns>
+        public uint DomainJoinWithMachineAccount(
+            string localServerName,
+            string domainToJoin,
+            string accountOrganizationalUnit,
+            string password)
+        {
+            // Starts nonzero so a caller never sees success unless a call really returned zero.
+            uint ret = 1;
+            // Any nonzero result is retried, up to three calls in total. Only codes in this set
+            // add a pause before the next call.
+            var retryExitCodes = new HashSet<uint> { 1355 };
+            for (var retryCount = 0; retryCount < 3; retryCount++)
+            {
+                // lpAccount is null because NetsetupMachinePwdPassed with NetsetupJoinUnsecure
+                // makes the password the machine account's own password. The combined flags are
+                // 0x1|0x4|0x20|0x40|0x80|0x400|0x800|0x10000000 = 0x10000CE5.
+                ret = NetJoinDomain(
+                    localServerName,
+                    domainToJoin,
+                    accountOrganizationalUnit,
+                    null,
+                    password,
+                    JoinOptions.NetsetupJoinDomain | JoinOptions.NetsetupAcctDelete |
+                    JoinOptions.NetsetupDomainJoinIfJoined | JoinOptions.NetsetupJoinUnsecure |
+                    JoinOptions.NetsetupMachinePwdPassed | JoinOptions.NetsetupJoinWithNewName |
+                    JoinOptions.NetsetupJoinReadonly | JoinOptions.NetsetupDeferSpnSet);
+                log.Info("NetJoinDomain returned " + ret);
+                if (ret == 0)
+                {
+                    break;
+                }
+
+                if (retryExitCodes.Contains(ret) && retryCount < 3)
+                {
+                    log.InfoFormat(
+                        "NetJoinDomain failed. Will retry after {0} ms. Attempt={1}",
+                        RetryTimeoutMilliseconds,
+                        retryCount);
+                    Thread.Sleep(TimeSpan.FromMilliseconds(RetryTimeoutMilliseconds));
+                }
+            }
+
+            // After three failures this is the code of the last call.
+            return ret;
+        }
+
+        /// <summary>
+        ///     Generates the password.
+        /// </summary>
+        /// <returns>An 18 char length random password</returns>
+        public string GeneratePassword()
+        {
+            log.Info("Generating a random password");
+            // GeneratePassword(14, 4) gives 14 characters with at least 4 non-alphanumeric ones.
+            // The fixed suffix adds an upper-case letter, a digit, a lower-case letter and a
+            // symbol, so the result is 18 characters and always holds all four kinds.
+            return Membership.GeneratePassword(14, 4) + "A1a!";
+        }
+
+        /// <summary>
+        ///     Gets the current name of the computer.
+        /// </summary>
+        /// <returns><value>ComputerName</value>  of the system.</returns>
+        /// <exception cref="System.Exception">Registry location is not readable.</exception>
+        public string GetCurrentComputerName()
+        {
+            using (var key = Registry.LocalMachine.OpenSubKey(ComputerNameRegKey))
+            {
+                if (key == null)
+                {
+                    // A missing key throws, so a null return only means the value is absent or not
+                    // a string.
+                    throw new Exception(
+                        @"Registry location 'SYSTEM\CurrentControlSet\Control\ComputerName\ComputerName' is not readable.");
+                }
+
+                return key.GetValue("ComputerName") as string;
+            }
+        }
+
+        /// <summary>
+        ///     Gets the current domain name.
+        /// </summary>
+        /// <returns>The domain name of the system.</returns>
+        public string GetCurrentDomainName()
+        {
+            // The primary DNS suffix of this host; it can be empty when the machine is in no
+            // domain.
+            return IPGlobalProperties.GetIPGlobalProperties().DomainName;
+        }
+
+        /// <summary>
+        /// Set the DNS servers of the adapter.
+        /// </summary>
+        /// <param name="adapter">The adapter.</param>
+        /// <param name="dnsServers">The dns servers.</param>
+        /// <exception cref="InvalidDataException">Unable to Set Dns address of the adapter. Please check the provided arguments.</exception>
+        public void SetDnsServerAdresses(NetworkAdapterConfigurationDto adapter, IEnumerable<string> dnsServers = null)
+        {
+            // Stays false unless an IP-enabled adapter with the matching SettingID had its search
+            // order set. False leads to the exception below.
+            bool modified = false;
+
+            string networkAdapterGuid = adapter.NetworkAdapterGuid;
+            try
+            {
+                using (var mc = new ManagementClass("Win32_NetworkAdapterConfiguration"))
+                {
+                    using (ManagementObjectCollection moc = mc.GetInstances())
+                    {
+                        foreach (ManagementObject item in moc)
+                        {
+                            using (item)
+                            {
+                                // Adapters without IP are never changed, matching
+                                // GetNetworkAdapters, which lists only IP-enabled ones.
+                                if (!IsIpEnabled(item))
+                                {
+                                    continue;
+                                }
+
+                                if (string.Equals(networkAdapterGuid, (string)item["SettingID"], StringComparison.OrdinalIgnoreCase))
+                                {
+                                    using (var newDnS =
+                                        item.GetMethodParameters("SetDNSServerSearchOrder"))
+                                    {
+                                        if (newDnS != null)
+                                        {
+                                            // Supplied servers win; an empty list counts as none.
+                                            // Without them the adapter is put back to its captured
+                                            // state, so calling with null is the restore path.
+                                            if (dnsServers != null && dnsServers.Any())
+                                            {
+                                                log.DebugFormat(
+                                                    "Setting adapter = {0} with provided Dns Address = {1}", 
+                                                    adapter.Caption,
+                                                    string.Join(",", dnsServers.ToArray()));
+                                                newDnS["DNSServerSearchOrder"] = dnsServers.ToArray();
+                                            }
+                                            else if (adapter.ObtainDnsServerAddressAutomatically)
+                                            {
+                                                log.DebugFormat(
+                                                    "Resetting adapter = {0} to obtain DNS server addresses automatically.",
+                                                    adapter.Caption);
+                                                // A null search order makes the adapter take its DNS
+                                                // servers from DHCP again.
+                                                newDnS["DNSServerSearchOrder"] = null;
+                                            }
+                                            else
+                                            {
+                                                log.DebugFormat(
+                                                    "Resetting adapter = {0} with Dns Address = {1}",
+                                                    adapter.Caption,
+                                                    string.Join(",", adapter.DnsIpAddress.ToArray()));
+                                                // Writes back the static list captured by
+                                                // GetNetworkAdapters.
+                                                newDnS["DNSServerSearchOrder"] = adapter.DnsIpAddress.ToArray();
+                                            }
+
+                                            item.InvokeMethod("SetDNSServerSearchOrder", newDnS, null);
+                                            modified = true;
+                                            // Only the first matching adapter is changed.
+                                            break;
+                                        }
+                                    }
+                                }
+                            }
+                        }
+                    }
+                }
+            }
+            catch (Exception exc)
+            {
+                log.Error("Failed to set DNS server addresses.", exc);
+                // Errors are logged here and rethrown unchanged. The not-found case below is
+                // thrown without logging.
+                throw;
+            }
+
+            // if no adapter was found with the input adapter config throw an error
+            if (!modified)
+            {
+                throw new InvalidDataException("Unable to Set Dns address of the adapter. Please check the provided arguments.");
+            }
+        }
+
+        /// <summary>
+        /// Tries to domain join the host using the preconfigured settings then evaluates each interface and tries to domain join.
+        /// </summary>
+        /// <param name="desiredComputerName">The desired machine name.</param>
+        /// <param name="domainJoinDto">The domain join Dto.</param>
+        /// <param name="domainJoinMemento">The domain join memento.</param>
+        /// <param name="accountCreationPassword">The account creation password.</param>
+        /// <exception cref="System.IO.InvalidDataException">
+        /// Domain join failed with exitcode={retval}
+        /// </exception>
+        public void EvaluateNetworkAdaptersAndDomainJoin(
+            DomainJoinDto domainJoinDto,
+            IDomainJoinMemento domainJoinMemento,
+            string desiredComputerName,
+            string accountCreationPassword)
+        {
+            // The DTO, the memento, its NetworkAdapters and desiredComputerName must be non-null.
+            // accountCreationPassword is not checked here.
+            Guard.AgainstNull(domainJoinDto, "domainJoinDto", "domainJoinDto cannot be null");
+            Guard.AgainstNull(domainJoinMemento, "domainJoinMemento", "domainJoinMemento cannot be null");
+            Guard.AgainstNull(
+                domainJoinMemento.NetworkAdapters,
+                "NetworkAdapters",
+                "NetworkAdapters cannot be null");
+            Guard.AgainstNull(desiredComputerName, "desiredComputerName", "desiredComputerName cannot be null");
+
+            log.Info("Performing domain join");
+
+            // If there is an existing desired directory OU then retrieve it.
+            string desiredDirectoryOU = domainJoinDto.DesiredDirectoryOu;
+            // An empty or whitespace OU becomes null, which lets NetJoinDomain place the account
+            // in the domain's default computers container.
+            if (desiredDirectoryOU.IsNullOrWhiteSpace())
+            {
+                desiredDirectoryOU = null;
+            }
+
+            string computerthistime = desiredComputerName;
+
+            // Join with the current machine name when it differs from the desired name; the rename is pending reboot.
+            log.InfoFormat("Environment.MachineName={0}, desiredComputerName = {1}", Environment.MachineName, desiredComputerName);
+            // Example: MachineName HOST-A with desired name web01 joins as HOST-A, and web01
+            // applies after the restart.
+            if (!string.Equals(Environment.MachineName, desiredComputerName, StringComparison.OrdinalIgnoreCase))
+            {
+                log.InfoFormat("Machine will get renamed from {0} to {1} pending reboot.", Environment.MachineName, desiredComputerName);
+
+                // Don't set the desiredComputerName in the machine.
+                computerthistime = Environment.MachineName;
+            }
+
+            uint retval = this.DomainJoinWithMachineAccount(
+                computerthistime,
+                domainJoinDto.DesiredDirectoryName,
+                desiredDirectoryOU,
+                accountCreationPassword);
+            // A first attempt with the adapters as they are. DNS is changed only if this fails.
+            if (retval == 0)
+            {
+                log.Info("Domain join Succeeded.");
+            }
+            else
+            {
+                log.InfoFormat(
+                    "Domain join didn't succeed with default nic settings. Exitcode: {0} Will try after updating adapter settings.",
+                    retval);
+
+                // Set false so RollBackIfNecessary will restore the adapter whose DNS is changed
+                // below.
+                domainJoinMemento.DirectoryNameAutoResolved = false;
+                log.Debug("Evaluating network adapters one by one that can domain join the provided directoryName.");
+
+                foreach (KeyValuePair<string, NetworkAdapterConfigurationDto> adapterKvp in domainJoinMemento.NetworkAdapters
+                    )
+                {
+                    log.Debug("Evaluating adapter : " + adapterKvp.Value.Caption);
+                    // Recorded before the DNS change, so a rollback targets this adapter even if
+                    // the change or the join throws.
+                    domainJoinMemento.AdapterToRollback = adapterKvp.Value;
+
+                    // 2. Update the DNS ip addresses in the network adapter we are handling.
+                    this.SetDnsServerAdresses(adapterKvp.Value, domainJoinDto.DnsIpAddresses);
+
+                    log.Info("Performing domain join");
+                    retval = this.DomainJoinWithMachineAccount(
+                        computerthistime,
+                        domainJoinDto.DesiredDirectoryName,
+                        desiredDirectoryOU,
+                        accountCreationPassword);
+
+                    // On success the loop stops, and this adapter keeps the supplied DNS servers.
+                    if (retval == 0)
+                    {
+                        log.Info("Domain join succeeded with updated settings on adapter: {0} " + adapterKvp.Value.Caption);
+
+                        // we have succeeded with this nic.
+                        break;
+                    }
+
+                    log.InfoFormat(
+                        "Domain join didn't succeed with exitcode={0} with updated settings on adapter: {1}",
+                        retval,
+                        adapterKvp.Value.Caption);
+                    log.Debug("Reverting settings of adapter: {0} " + adapterKvp.Value.Caption);
+                    // A failed adapter is put back before the next one is tried, so at most one
+                    // adapter carries the supplied servers at a time.
+                    this.SetDnsServerAdresses(adapterKvp.Value, null);
+                }
+            }
+
+            // With no adapters listed, or all of them failing, retval holds the last nonzero code.
+            if (retval != 0)
+            {
+                throw new InvalidDataException(string.Format("Domain join failed with exitcode={0}", retval));
+            }
+        }
+
+        /// <summary>
+        ///     Gets the network adapters and their addresses of the current system.
+        /// </summary>
+        /// <returns>All the network adapters that are IP enabled.</returns>
+        public IDictionary<string, NetworkAdapterConfigurationDto> GetNetworkAdapters()
+        {
+            log.Debug("Retrieving network adapter configurations that are IP Enabled.");
+            // Keyed by Caption; a later adapter with the same caption is skipped.
+            var networkAdapterConfigurations = new Dictionary<string, NetworkAdapterConfigurationDto>();
+            using (var mc = new ManagementClass("Win32_NetworkAdapterConfiguration"))
+            {
+                using (ManagementObjectCollection moc = mc.GetInstances())
+                {
+                    log.Debug("All network adapter objects count: " + moc.Count);
+                    try
+                    {
+                        foreach (ManagementObject managementObject in moc)
+                        {
+                            using (managementObject)
+                            {
+                                if (!IsIpEnabled(managementObject))
+                                {
+                                    continue;
+                                }
+
+                                string caption = (string)managementObject["Caption"];
+                                string adapterGuid = (string)managementObject["SettingID"];
+                                // Auto DNS is decided from the registry NameServer value, not from
+                                // the WMI search order.
+                                bool isAutoDns = this.ObtainDnsServerAddressAutomatically(
+                                    (string)managementObject["SettingID"]);
+                                object dnsObj = managementObject.Properties["DNSServerSearchOrder"].Value;
+
+                                var dnsServerAddresses = new List<string>();
+                                // A null search order gives an empty list, never null, so ToString
+                                // and the restore path can enumerate it.
+                                if (dnsObj != null)
+                                {
+                                    dnsServerAddresses = new List<string>();
+                                    dnsServerAddresses.AddRange(((Array)dnsObj).Cast<object>().Select(o => o.ToString()));
+                                }
+
+                                var networkAdapterConfiguration = new NetworkAdapterConfigurationDto
+                                {
+                                    IpEnabled = true,
+                                    ObtainDnsServerAddressAutomatically = isAutoDns,
+                                    Caption = caption,
+                                    DnsIpAddress = dnsServerAddresses,
+                                    NetworkAdapterGuid = adapterGuid
+                                };
+
+                                log.DebugFormat("NetworkAdapter : {0}", networkAdapterConfiguration);
+                                if (!networkAdapterConfigurations.ContainsKey(caption))
+                                {
+                                    networkAdapterConfigurations.Add(caption, networkAdapterConfiguration);
+                                }
+                            }
+                        }
+
+                        log.Debug("All network adapters that are IpEnabled count:  " + networkAdapterConfigurations.Count);
+                    }
+                    catch (ManagementException mex)
+                    {
+                        log.Error("An error occured while trying to fetch the DNS addresses: " + mex);
+                        throw;
+                    }
+                    catch (Exception exc)
+                    {
+                        log.Error("Could not get the current DNS addresses: " + exc);
+                        throw;
+                    }
+                }
+            }
+
+            return networkAdapterConfigurations;
+        }
+
+        /// <summary>
+        ///     Gets a value indicating whether [obtain DNS server address automatically].
+        /// </summary>
+        /// <param name="adapterGuid">The adapter GUID.</param>
+        /// <returns>
+        ///     <c>true</c> if [obtain DNS server address automatically]; otherwise, <c>false</c>.
+        /// </returns>
+        public bool ObtainDnsServerAddressAutomatically(string adapterGuid)
+        {
+            bool obtainDnsServerAddressAutomatically = false;
+            RegistryKey localMachine = Registry.LocalMachine;
+            try
+            {
+                string key = @"SYSTEM\CurrentControlSet\Services\Tcpip\Parameters\Interfaces\" + adapterGuid;
+                using (RegistryKey openSubKey = localMachine.OpenSubKey(key))
+                {
+                    // A missing interface key reports false, so a restore writes back the captured
+                    // list rather than switching to DHCP.
+                    if (openSubKey == null)
+                    {
+                        return obtainDnsServerAddressAutomatically;
+                    }
+
+                    var nameServers = (string)openSubKey.GetValue("NameServer");
+                    // An absent or empty NameServer value means no static servers are set, and
+                    // this counts as automatic DNS.
+                    if (nameServers == null || !nameServers.Any())
+                    {
+                        obtainDnsServerAddressAutomatically = true;
+                    }
+                }
+            }
+            catch (Exception exc)
+            {
+                log.Error("Could not read Name server from the registry." + exc);
+                throw;
+            }
+
+            return obtainDnsServerAddressAutomatically;
+        }
+
+        private bool IsIpEnabled(ManagementObject managementObject)
+        {
+            // Assumes IPEnabled is present as a boolean; a null value would make the cast throw.
+            return (bool)managementObject["IPEnabled"];
+        }
+
+        /// <summary>
+        ///     Evalutes network enviornment and determines is reqd changes are met.
+        /// </summary>
+        /// <param name="domainJoinDto">The domain join Dto.</param>
+        /// <param name="memento">The memento.</param>
+        /// <exception cref="System.IO.InvalidDataException"></exception>
+        public void EvaluateNetworkEnvironment(DomainJoinDto domainJoinDto, IDomainJoinMemento memento)
+        {
+            string directoryName = domainJoinDto.DesiredDirectoryName;
+            log.Debug("Trying to resolve with default nic settings.");
+            // If the name already resolves, DirectoryNameAutoResolved is set and the supplied DNS
+            // addresses are not checked at all.
+            if (DnsResolve(directoryName))
+            {
+                log.Debug("The provided directory name got resolved with default nic settings.");
+                memento.DirectoryNameAutoResolved = true;
+
+                // current network configuration can resolve the provided directory name.
+                return;
+            }
+
+            log.Debug("The provided directory name didn't resolve with default nic settings.");
+            memento.DirectoryNameAutoResolved = false;
+
+            // With no supplied addresses the method returns without error even though the name did
+            // not resolve; the join attempts then decide.
+            if (domainJoinDto.DnsIpAddresses != null)
+            {
+                log.DebugFormat(
+                    "Trying to resolve with provided dns settings: {0}",
+                    string.Join(",", domainJoinDto.DnsIpAddresses.ToArray()));
+
+                // Throws so the join is never tried with DNS servers that cannot resolve the
+                // directory.
+                if (!DnsResolve(directoryName, domainJoinDto.DnsIpAddresses))
+                {
+                    throw new InvalidDataException(
+                        string.Format(
+                            "{0} domain could not be resolved with {1} dns address.",
+                            directoryName,
+                            string.Join(",", domainJoinDto.DnsIpAddresses.ToArray())));
+                }
+                else
+                {
+                    log.DebugFormat(
+                        "The provided directory name got resolved with provided dns address. {0}",
+                        string.Join(",", domainJoinDto.DnsIpAddresses.ToArray()));
+                }
+            }
+        }
+
+        /// <summary>
+        ///     Resolves the specified domain name.
+        /// </summary>
+        /// <param name="hostName">The host name.</param>
+        /// <returns>
+        ///     <c>true</c> if resolved, <c>false</c> otherwise.
+        /// </returns>
+        public bool DnsResolve(string hostName)
+        {
+            log.DebugFormat("Resolving the directory {0}", hostName);
+            bool resolved = false;
+            // Up to three lookups, each with a new Resolver on its default servers. The first
+            // non-empty address list ends the loop.
+            for (int resolveLoop = 0; resolveLoop < 3;
+                 resolveLoop++)
+            {
+                var resolver = new Resolver();
+                if (resolver.Resolve(hostName).AddressList.Length != 0)
+                {
+                    resolved = true;
+                    break;
+                }
+            }
+
+            log.DebugFormat("Resolving returned: {0}", resolved);
+            return resolved;
+        }
+
+        /// <summary>
+        /// Resolves the specified domain name with the specified dns ipAddress.
+        /// </summary>
+        /// <param name="hostName">The host name.</param>
+        /// <param name="dnsIpAddresses">The Dns Ip Addresses of the dns servers.</param>
+        /// <returns>
+        ///   <c>true</c> if resolved; otherwise, <c>false</c>.
+        /// </returns>
+        public bool DnsResolve(string hostName, IEnumerable<string> dnsIpAddresses)
+        {
+            bool resolved = false;
+            log.DebugFormat("Resolving the directory {0} with {1}", hostName, string.Join(",", dnsIpAddresses.ToArray()));
+            // Servers are tried in order until one passes; an empty list returns false.
+            foreach (string dnsIpAddress in dnsIpAddresses)
+            {
+                if (resolved)
+                {
+                    break;
+                }
+
+                var resolver = new Resolver(dnsIpAddress);
+                // Up to three lookups per server.
+                for (int resolveLoop = 0; resolveLoop < 3;
+                     resolveLoop++)
+                {
+                    IPHostEntry retval = resolver.Resolve(hostName);
+                    if (retval.AddressList.Length != 0)
+                    {
+                        var resolvedAddresses = retval.AddressList.Select(ip => ip.ToString()).ToArray();
+
+                        // incase any of the retvals match the dnsIpAddress we are ok.
+                        log.DebugFormat(
+                            "Dnsresolve returned dns addresses = {0}",
+                            string.Join(",", resolvedAddresses));
+                        if (resolvedAddresses.Any(a => string.Equals(a, dnsIpAddress, StringComparison.OrdinalIgnoreCase)))
+                        {
+                            log.DebugFormat(
+                                "Found dnsIpaddress {0} in returned list of dns ip addresses.",
+                                dnsIpAddress);
+
+                            resolved = true;
+                            break;
+                        }
+                        else
+                        {
+                            log.DebugFormat(
+                                "Didn't find dnsIpaddress {0} in returned list of dns ip addresses.",
+                                dnsIpAddress);
+                        }
+                    }
+                }
+            }
+
+            log.DebugFormat("Resolving the directory returned : {0}", resolved);
+            return resolved;
+        }
+
+        /// <summary>
+        ///     Rolls back the computer name and the modified adapter settings if necessary.
+        /// </summary>
+        /// <param name="domainJoinMemento">The domain join memento.</param>
+        public void RollBackIfNecessary(IDomainJoinMemento domainJoinMemento)
+        {
+            log.Info("Rolling back DNS server settings if necessary. ");
+
+            // The computer name is restored first, whatever the DNS flags say. A failed rename is
+            // only logged.
+            if (domainJoinMemento.RequireComputerNameRollback && !RenameComputer(domainJoinMemento.ComputerName))
+            {
+                log.InfoFormat("Failed to rename computer to {0} during rollback", domainJoinMemento.ComputerName);
+            }
+
+            // Specific Rollback. for the updated network adapter to the original.
+            if (!domainJoinMemento.RequireDnsIpAddressesRollback)
+            {
+                log.Debug("Roll back not required ");
+                return;
+            }
+
+            // only if the ip address of the domain was explicitly provided as part of arguments with a correct domain name we should rollback.
+            if (domainJoinMemento.DirectoryNameAutoResolved)
+            {
+                log.Debug("Roll back not required ");
+                return;
+            }
+
+            log.DebugFormat("Rolling back adapter settings that was modified. {0}", domainJoinMemento.AdapterToRollback);
+            // Null makes SetDnsServerAdresses restore the captured configuration.
+            // AdapterToRollback must be set whenever RequireDnsIpAddressesRollback is.
+            SetDnsServerAdresses(domainJoinMemento.AdapterToRollback, null);
+
+            log.Debug("Done rolling back.");
+        }
+
+        /// <summary>
+        /// Renames the computer.
+        /// </summary>
+        /// <param name="desiredComputerName">Name of the desired computer.</param>
+        public bool RenameComputer(string desiredComputerName)
+        {
+            log.InfoFormat("Renaming computer to {0}", desiredComputerName);
+            // ComputerNamePhysicalDnsHostname sets the DNS host name and the NetBIOS name derived
+            // from it; the change applies after restart.
+            return SetComputerNameEx(ComputerNameFormatEnum.ComputerNamePhysicalDnsHostname, desiredComputerName);
+        }
+
+        private enum ComputerNameFormatEnum
+        {
+            /// <summary>
+            /// Values must follow the Windows COMPUTER_NAME_FORMAT order, since SetComputerNameEx
+            /// receives them as integers.
+            /// </summary>
+            ComputerNameNetBIOS = 0,
+            ComputerNameDnsHostname = 1,
+            ComputerNameDnsDomain = 2,
+            ComputerNameDnsFullyQualified = 3,
+            ComputerNamePhysicalNetBIOS = 4,
+            ComputerNamePhysicalDnsHostname = 5,
+            ComputerNamePhysicalDnsDomain = 6,
+            ComputerNamePhysicalDnsFullyQualified = 7
+        }
+
+        [Flags]
+        private enum JoinOptions
+        {
+            /// <summary>
+            /// Values must match the netapi32 NETSETUP flags; NetJoinDomain receives their OR as
+            /// one integer.
+            /// </summary>
+            NetsetupJoinDomain = 0x1,
+            NetsetupAcctCreate = 0x2,
+            NetsetupAcctDelete = 0x4,
+            NetsetupWin9XUpgrade = 0x10,
+            NetsetupDomainJoinIfJoined = 0x20,
+            NetsetupJoinUnsecure = 0x40,
+            NetsetupMachinePwdPassed = 0x80,
+            NetsetupJoinWithNewName = 0x400,
+            NetsetupJoinReadonly = 0x800,
+            NetsetupDeferSpnSet = 0x10000000
+        }
+    }
+}

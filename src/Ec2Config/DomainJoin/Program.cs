@@ -1,0 +1,65 @@
+using System;
+using Amazon.ZalraLor.Config.Contracts;
+using Amazon.ZalraLor.Config.Impl;
+using Amazon.ZalraLor.Config.Internal.Framework;
+using Amazon.ZalraLor.Config.Internal.Unity;
+using Amazon.ZalraLor.Config.Plugins.DomainJoin;
+using Ec2Config.DomainJoin.Parser;
+
+namespace Ec2Config.DomainJoin
+{
+    /// <summary>
+    /// main class.
+    /// </summary>
+    internal partial class Program
+    {
+        private static PluginArgs pluginArgs;
+
+        /// <summary>
+        /// main method.
+        /// </summary>
+        /// <param name="args"></param>
+        public static void Main(string[] args)
+        {
+            var ec2SDomainJoin = new Ec2SDomainJoin();
+            pluginApplyContext = new PluginApplyContext();
+            LoggingConfiguration.ConfigureLogging();
+            pluginApplyContext.Log = LogFactory.GetLogger(typeof(Program));
+
+            pluginArgs = new PluginArgs();
+
+            var parser = new CmdLineParser();
+            var parserResult = parser.Parse(args, pluginArgs, pluginApplyContext, ec2SDomainJoin);
+            if (parserResult.HelpCalled || parserResult.HasErrors)
+            {
+                // Help or parse errors end with exit code 1 before any join is attempted.
+                Environment.Exit(1);
+            }
+
+            DomainJoin(ec2SDomainJoin);
+        }
+
+        private static void DomainJoin(Ec2SDomainJoin ec2SDomainJoin)
+        {
+            var result = ec2SDomainJoin.Apply(pluginApplyContext, pluginArgs);
+            Console.WriteLine(result.ToString());
+
+            // Exit codes: 0 for success, 0 after a reboot request, 1 for anything else.
+            if (result.Status == ResultStatus.Passed)
+            {
+                Environment.Exit(0);
+            }
+
+            if (result.Status == ResultStatus.PassedAndReboot)
+            {
+                var restartManager = new RestartManager();
+                // Exit(0) runs after the reboot is requested, so the process reports success while
+                // the restart is pending.
+                restartManager.RebootMachine();
+                Environment.Exit(0);
+            }
+
+            Environment.Exit(1);
+        }
+    }
+}
