@@ -1,9 +1,9 @@
 using System;
 using Amazon.ZalraLor.Config.Contracts;
 using Amazon.ZalraLor.Config.Impl;
-using Amazon.ZalraLor.Config.Internal.Framework;
-using Amazon.ZalraLor.Config.Internal.Unity;
 using Amazon.ZalraLor.Config.Plugins.DomainJoin;
+using Amazon.ZalraLor.Config.Plugins.DomainJoin.Impl;
+using Amazon.ZalraLor.Config.Plugins.DomainJoin.Utils;
 using Ec2Config.DomainJoin.Parser;
 
 namespace Ec2Config.DomainJoin
@@ -13,6 +13,8 @@ namespace Ec2Config.DomainJoin
     /// </summary>
     internal partial class Program
     {
+        static PluginApplyContext pluginApplyContext;
+
         private static PluginArgs pluginArgs;
 
         /// <summary>
@@ -23,6 +25,9 @@ namespace Ec2Config.DomainJoin
         {
             var ec2SDomainJoin = new Ec2SDomainJoin();
             pluginApplyContext = new PluginApplyContext();
+
+            // Logging is set up before the logger is fetched, so the logger picks up the
+            // configured appenders.
             LoggingConfiguration.ConfigureLogging();
             pluginApplyContext.Log = LogFactory.GetLogger(typeof(Program));
 
@@ -30,6 +35,8 @@ namespace Ec2Config.DomainJoin
 
             var parser = new CmdLineParser();
             var parserResult = parser.Parse(args, pluginArgs, pluginApplyContext, ec2SDomainJoin);
+
+            // Asking for help also exits with 1, so scripts see it as a run that did not join.
             if (parserResult.HelpCalled || parserResult.HasErrors)
             {
                 // Help or parse errors end with exit code 1 before any join is attempted.
@@ -50,6 +57,8 @@ namespace Ec2Config.DomainJoin
                 Environment.Exit(0);
             }
 
+            // A reboot is needed when a rename is pending. The process exits with 0 once the
+            // reboot has been requested.
             if (result.Status == ResultStatus.PassedAndReboot)
             {
                 var restartManager = new RestartManager();

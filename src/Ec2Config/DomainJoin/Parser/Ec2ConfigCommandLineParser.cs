@@ -23,6 +23,8 @@ namespace Ec2Config.DomainJoin.Parser
         
         /// <summary>
         ///     Generates own help text version.
+        ///     Help text lists options in setup order, one blank line after each; any option without a
+        ///     long name makes the whole call throw.
         /// </summary>
         /// <returns>String representation of all available command line options.</returns>
         public string BuildHelpText()
@@ -34,6 +36,7 @@ namespace Ec2Config.DomainJoin.Parser
             foreach (ICommandLineOption option in Options)
             {
                 // Funky but helpers will not work in case command line option has no --long version.
+                // always require long option to publish help text
                 //
                 if (!option.HasLongName)
                 {
@@ -109,9 +112,11 @@ namespace Ec2Config.DomainJoin.Parser
         private CommandLineOptionExtent GetCommandLineOptionExtent(string longName)
         {
             // The first registered extent wins when a long name was set up more than once.
+            // Lookup is a linear scan by exact, case-sensitive long name.
             CommandLineOptionExtent extent = commandExtents.FirstOrDefault(c => c.LongName == longName);
             if (extent == null)
             {
+                // if extension information was not provided use default values
                 extent = new CommandLineOptionExtent();
                 extent.LongName = longName;
             }

@@ -1,3 +1,6 @@
+// Second copies of Ec2SDomainJoin's members that Ec2SDomainJoin.cs holds in their fuller or
+// equal form, kept as the first commit wrote them and left out of the build (see README).
+// Its fields, ResolveDependencies(DomainJoinDto) and Apply now stand in Ec2SDomainJoin.cs.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -26,28 +29,8 @@ using Newtonsoft.Json;
 
 namespace Amazon.ZalraLor.Config.Plugins.DomainJoin
 {
-    /// <summary>
-    ///   Domain join plugin for EC2Config
-    ///   This plugin joins the instance to managed Microsoft AD by AWS
-    /// </summary>
     public class Ec2SDomainJoin : ConfigPlugin, IDisposable
     {
-        private ILogger log;
-        private const string PluginName = "aws:domainJoin";
-        private PluginApplyContext context;
-        private IDomainJoinMemento domainJoinMemento;
-        private IDomainJoinHelper domainJoinHelper;
-        internal string instanceRegion { get; set; }
-        private IStopPolicy stopPolicy;
-        private bool isDomainChanging;
-        private bool isComputerNameChanging;
-        private IAmazonDirectoryService amazonGalaxyServiceClient;
-        /// <summary>
-        /// Starts as the process machine name so that an early failure report still has a name;
-        /// Apply overwrites it before the join, and ExecuteDomainJoin refreshes it after any
-        /// rename.
-        /// </summary>
-        private string currentlySetComputerName = Environment.MachineName;
 
         public Ec2SDomainJoin()
         {
@@ -73,170 +56,12 @@ namespace Amazon.ZalraLor.Config.Plugins.DomainJoin
             }
         }
 
-        /// <summary>
-        /// Creates missing collaborators only after Apply has set the log, because DomainJoinHelper
-        /// and PluginStopPolicy are given it at construction.
-        /// </summary>
-        [SuppressMessage("Microsoft.Reliability", "CA2000:Dispose objects before losing scope")]
-        private void ResolveDependencies(DomainJoinDto domainJoinDto)
-        {
-            if (domainJoinHelper == null)
-            {
-                domainJoinHelper = new DomainJoinHelper(log);
-            }
-            if (domainJoinMemento == null)
-            {
-                domainJoinMemento = new DomainJoinMemento();
-            }
-            if (stopPolicy == null)
-            {
-                stopPolicy = new PluginStopPolicy(log);
-            }
-            if (amazonGalaxyServiceClient == null)
-            {
-                log.Debug("creating IAmazonGalaxyService Client");
-                // The region comes from instanceRegion; if it is unset or unknown, GetBySystemName
-                // does not give a usable endpoint unless DirectoryServiceUrl overrides it below.
-                var clientConfig = new AmazonDirectoryServiceConfig()
-                {
-                    RegionEndpoint = RegionEndpoint.GetBySystemName(instanceRegion)
-                };
-
-                if (!string.IsNullOrEmpty(DirectoryServiceUrl))
-                {
-                    clientConfig.ServiceURL = DirectoryServiceUrl;
-                }
-
-                // Explicit keys are used only when both the access key and secret are present; a
-                // session token alone is ignored and the default credential chain applies.
-                if (!string.IsNullOrEmpty(domainJoinDto.awsAccessKeyId) && !string.IsNullOrEmpty(domainJoinDto.awsSecretKeyId))
-                {
-                    if(!string.IsNullOrEmpty(domainJoinDto.awsSessionToken))
-                    {
-                        amazonGalaxyServiceClient = new AmazonDirectoryServiceClient(
-                            domainJoinDto.awsAccessKeyId, domainJoinDto.awsSecretKeyId, domainJoinDto.awsSessionToken, clientConfig);
-                    }
-                    else
-                    {
-                        amazonGalaxyServiceClient = new AmazonDirectoryServiceClient(
-                            domainJoinDto.awsAccessKeyId, domainJoinDto.awsSecretKeyId, clientConfig);
-                     }
-                }
-                else
-                {
-                    amazonGalaxyServiceClient = new AmazonDirectoryServiceClient(clientConfig);
-                }
-            }
-        }
-
         private string UserAgent()
         {
             var location = Assembly.GetExecutingAssembly().Location;
             var version = FileVersionInfo.GetVersionInfo(location).FileVersion;
             var productName = "EC2Config-DomainJoin";
             return string.Format("{0}/{1}", productName, version);
-        }
-
-        /// <summary>
-        ///     Join Configuration and is called when the instance launches if the state is set to enable.
-        /// </summary>
-        public override Result Apply(PluginApplyContext applyContext, PluginArgs pluginArgs)
-        {
-            // Stays IN_PROGRESS only if ExecuteDomainJoin returns without setting a final status;
-            // every shown path sets one.
-            var applyResult = new Result
-            {
-                ResultCode = 0,
-                ResultStandardOut = string.Empty,
-                Status = ResultStatus.IN_PROGRESS,
-            };
-
-            try
-            {
-                Guard.AgainstNull(applyContext, "applyContext");
-                Guard.AgainstNull(applyContext.Log, "applyContext", "Log under context cannot be null");
-                Guard.AgainstNull(pluginArgs, "pluginArgs");
-                Guard.AgainstEmptyOrWhiteSpace(pluginArgs.PluginConfiguration, "pluginArgs.PluginConfiguration");
-                var domainJoinDto = ParseConfiguration(pluginArgs);
-                Guard.AgainstNull(domainJoinDto);
-
-                // The log is assigned only after validation, so a guard or parse failure above
-                // reaches the catch with log still null on a first call.
-                context = applyContext;
-                log = context.Log;
-
-                ResolveDependencies(domainJoinDto);
-                // Clears any stop request from an earlier run; the finally block always calls Set
-                // so a pending RequestStop is released however Apply ends.
-                stopPolicy.Reset();
-
-                // Logs the configuration through the logger model, which has no credential fields,
-                // so keys and tokens never reach the log; a parse failure here is only a warning.
-                try
-                {
-                    var logDto = JsonConvert.DeserializeObject<DomainJoinDtoLoggerModel>(pluginArgs.PluginConfiguration);
-                    log.Info("Domain join plugin got called with arguments : " + JsonConvert.SerializeObject(logDto));
-                }
-                catch (Exception ex)
-                {
-                    log.Warn("Unable to parse the configuration data: " + ex.Message);
-                }
-
-                currentlySetComputerName = domainJoinHelper.GetCurrentComputerName();
-                ExecuteDomainJoin(domainJoinDto, applyResult);
-            }
-            catch (Exception ex)
-            {
-                string errorMessage;
-                // Cancellation comes from stopPolicy.ThrowIfCancellationRequested and is reported
-                // as CANCELLED rather than FAILED; both still roll back below.
-                if (ex is OperationCanceledException)
-                {
-                    applyResult.Status = ResultStatus.CANCELLED;
-                    errorMessage = "Domain join cancelled";
-                    // The console message is written only once a domain change was decided, so
-                    // failures during early checks stay out of the console.
-                    if (isDomainChanging)
-                    {
-                        context.Log.Ec2Console(LoggingLevel.Warn, "Domain join cancelled.");
-                    }
-                }
-                else
-                {
-                    applyResult.Status = ResultStatus.FAILED;
-                    errorMessage = "Domain Join failed";
-                    if (ex is AmazonServiceException)
-                    {
-                        var awsDirectoryEx = ex as AmazonServiceException;
-                        errorMessage = string.Format("{0}, ComputerName:{1}; Message:{2}; ErrorCode:{3}; ErrorType:{4}; StatusCode:{5}", 
-                            errorMessage,
-                            currentlySetComputerName,
-                            awsDirectoryEx.Message,
-                            awsDirectoryEx.ErrorCode, 
-                            awsDirectoryEx.GetType(), 
-                            awsDirectoryEx.StatusCode);
-                    }
-                    if (isDomainChanging)
-                    {
-                        context.Log.Ec2Console(LoggingLevel.Warn, errorMessage);
-                    }
-                }
-                Console.Error.WriteLine("Domain join failed with exception: {0}", errorMessage);
-                log.ErrorFormat("Domain join failed with exception: {0}", errorMessage);
-
-                log.Warn("Rolling back if necessary.");
-                // Runs after any failure or cancellation; the memento flags decide what the helper
-                // undoes, for example the rename when RequireComputerNameRollback is set.
-                RollBackIfNecessary();
-
-                applyResult.ResultStandardOut = errorMessage;
-            }
-            finally
-            {
-                stopPolicy.Set();
-            }
-
-            return applyResult;
         }
 
         public override void RequestStop(StopType stopType)

@@ -10,19 +10,38 @@ using Amazon.DirectoryService;
 using Amazon.DirectoryService.Model;
 using Amazon.ZalraLor.Config.Contracts;
 using Amazon.ZalraLor.Config.Impl;
-using Amazon.ZalraLor.Config.Plugins.Common.Contracts;
-using Amazon.ZalraLor.Config.Plugins.Common.Impl;
+using Amazon.ZalraLor.Config.Plugins.DomainJoin.Impl;
 using Amazon.ZalraLor.Config.Plugins.DomainJoin.Model;
 using Amazon.ZalraLor.Config.Plugins.DomainJoin.Utils;
 using Amazon.Runtime;
 using log4net;
 using Newtonsoft.Json;
-using Ec2ConfigLibrary.Utils;
 
 namespace Amazon.ZalraLor.Config.Plugins.DomainJoin
 {
-    public partial class Ec2SDomainJoin : ConfigPlugin, IDisposable
+    /// <summary>
+    ///   Domain join plugin for EC2Config
+    ///   This plugin joins the instance to managed Microsoft AD by AWS
+    /// </summary>
+    public class Ec2SDomainJoin : ConfigPlugin, IDisposable
     {
+        private ILogger log;
+        private const string PluginName = "aws:domainJoin";
+        private PluginApplyContext context;
+        private IDomainJoinMemento domainJoinMemento;
+        private IDomainJoinHelper domainJoinHelper;
+        internal string instanceRegion { get; set; }
+        private IStopPolicy stopPolicy;
+        private bool isDomainChanging;
+        private bool isComputerNameChanging;
+        private IAmazonDirectoryService amazonGalaxyServiceClient;
+        /// <summary>
+        /// Starts as the process machine name so that an early failure report still has a name;
+        /// Apply overwrites it before the join, and ExecuteDomainJoin refreshes it after any
+        /// rename.
+        /// </summary>
+        private string currentlySetComputerName = Environment.MachineName;
+
         /// <summary>
         /// Dependencies are built later in Apply, because the defaults need the context log.
         /// </summary>
@@ -66,18 +85,61 @@ namespace Amazon.ZalraLor.Config.Plugins.DomainJoin
             {
                 stopPolicy = new PluginStopPolicy(log);
             }
+        }
+
+        /// <summary>
+        /// Creates missing collaborators only after Apply has set the log, because DomainJoinHelper
+        /// and PluginStopPolicy are given it at construction.
+        /// </summary>
+        [SuppressMessage("Microsoft.Reliability", "CA2000:Dispose objects before losing scope")]
+        private void ResolveDependencies(DomainJoinDto domainJoinDto)
+        {
+            if (domainJoinHelper == null)
+            {
+                domainJoinHelper = new DomainJoinHelper(log);
+            }
+            if (domainJoinMemento == null)
+            {
+                domainJoinMemento = new DomainJoinMemento();
+            }
+            if (stopPolicy == null)
+            {
+                stopPolicy = new PluginStopPolicy(log);
+            }
             if (amazonGalaxyServiceClient == null)
             {
                 log.Debug("creating IAmazonGalaxyService Client");
-
-                // The region comes from instanceRegion. A non-empty DirectoryServiceUrl app
-                // setting overrides the endpoint.
-                var config = new AmazonDirectoryServiceConfig { RegionEndpoint = RegionEndpoint.GetBySystemName(instanceRegion) };
-                if (!String.IsNullOrEmpty(DirectoryServiceUrl))
+                // The region comes from instanceRegion; if it is unset or unknown, GetBySystemName
+                // does not give a usable endpoint unless DirectoryServiceUrl overrides it below.
+                var clientConfig = new AmazonDirectoryServiceConfig()
                 {
-                    config.ServiceURL = DirectoryServiceUrl;
+                    RegionEndpoint = RegionEndpoint.GetBySystemName(instanceRegion)
+                };
+
+                if (!string.IsNullOrEmpty(DirectoryServiceUrl))
+                {
+                    clientConfig.ServiceURL = DirectoryServiceUrl;
                 }
-                amazonGalaxyServiceClient = new AmazonDirectoryServiceClient(config);
+
+                // Explicit keys are used only when both the access key and secret are present; a
+                // session token alone is ignored and the default credential chain applies.
+                if (!string.IsNullOrEmpty(domainJoinDto.awsAccessKeyId) && !string.IsNullOrEmpty(domainJoinDto.awsSecretKeyId))
+                {
+                    if(!string.IsNullOrEmpty(domainJoinDto.awsSessionToken))
+                    {
+                        amazonGalaxyServiceClient = new AmazonDirectoryServiceClient(
+                            domainJoinDto.awsAccessKeyId, domainJoinDto.awsSecretKeyId, domainJoinDto.awsSessionToken, clientConfig);
+                    }
+                    else
+                    {
+                        amazonGalaxyServiceClient = new AmazonDirectoryServiceClient(
+                            domainJoinDto.awsAccessKeyId, domainJoinDto.awsSecretKeyId, clientConfig);
+                     }
+                }
+                else
+                {
+                    amazonGalaxyServiceClient = new AmazonDirectoryServiceClient(clientConfig);
+                }
             }
         }
 
@@ -88,14 +150,19 @@ namespace Amazon.ZalraLor.Config.Plugins.DomainJoin
             return String.Format("{0}/{1}", PluginId, assemblyVersion);
         }
 
+        /// <summary>
+        ///     Join Configuration and is called when the instance launches if the state is set to enable.
+        /// </summary>
         public override Result Apply(PluginApplyContext applyContext, PluginArgs pluginArgs)
         {
-            Result applyResult = new Result
-                                     {
-                                         ResultCode = 0,
-                                         ResultStandardOut = string.Empty,
-                                         Status = ResultStatus.InProgress
-                                     };
+            // Stays IN_PROGRESS only if ExecuteDomainJoin returns without setting a final status;
+            // every shown path sets one.
+            var applyResult = new Result
+            {
+                ResultCode = 0,
+                ResultStandardOut = string.Empty,
+                Status = ResultStatus.InProgress,
+            };
 
             try
             {
@@ -105,60 +172,87 @@ namespace Amazon.ZalraLor.Config.Plugins.DomainJoin
                 Guard.AgainstEmptyOrWhiteSpace(pluginArgs.PluginConfiguration, "pluginArgs.PluginConfiguration");
 
                 // The log must be assigned before ResolveDependencies, which passes it to the
-                // defaults.
+                // defaults, so that a configuration that fails validation below reaches the catch
+                // with the log, the helper and the stop policy in place.
                 context = applyContext;
                 log = context.Log;
                 ResolveDependencies();
+                // Clears any stop request from an earlier run; the finally block always calls Set
+                // so a pending RequestStop is released however Apply ends.
                 // Clears any stop state from a previous run before work starts.
                 stopPolicy.Reset();
 
-                log.Info("Domain join plugin got called with arguments : " + pluginArgs.PluginConfiguration);
                 // Recorded before parsing so that failure messages can include the computer name.
                 currentlySetComputerName = domainJoinHelper.GetCurrentComputerName();
                 var domainJoinDto = ParseConfiguration(pluginArgs);
-
                 Guard.AgainstNull(domainJoinDto);
+                ResolveDependencies(domainJoinDto);
+
+                // Logs the configuration through the logger model, which has no credential fields,
+                // so keys and tokens never reach the log; a parse failure here is only a warning.
+                try
+                {
+                    var logDto = JsonConvert.DeserializeObject<DomainJoinDtoLoggerModel>(pluginArgs.PluginConfiguration);
+                    log.Info("Domain join plugin got called with arguments : " + JsonConvert.SerializeObject(logDto));
+                }
+                catch (Exception ex)
+                {
+                    log.Warn("Unable to parse the configuration data: " + ex.Message);
+                }
 
                 ExecuteDomainJoin(domainJoinDto, applyResult);
             }
             catch (Exception ex)
             {
-                string failMessage;
+                string errorMessage;
+                // Cancellation comes from stopPolicy.ThrowIfCancellationRequested and is reported
+                // as CANCELLED rather than FAILED; both still roll back below.
                 // Cancellation arises from stopPolicy.ThrowIfCancellationRequested between the
                 // join steps.
                 if (ex is OperationCanceledException)
                 {
                     applyResult.Status = ResultStatus.Cancelled;
-                    failMessage = "Domain join cancelled";
+                    errorMessage = "Domain join cancelled";
+                    // The console message is written only once a domain change was decided, so
+                    // failures during early checks stay out of the console.
                     // Console messages are written only after a domain change was decided, so a
                     // run that changes nothing stays quiet there.
                     if (isDomainChanging)
                     {
-                        context.Log.Ec2Console(LoggingLevel.Error, "Domain join cancelled.");
+                        context.Log.Ec2Console(LoggingLevel.Warn, "Domain join cancelled.");
                     }
                 }
                 else
                 {
                     applyResult.Status = ResultStatus.Failed;
-                    failMessage = "Domain Join failed";
+                    errorMessage = "Domain Join failed";
                     if (ex is AmazonServiceException)
                     {
-                        var aex = ex as AmazonServiceException;
-                        failMessage = string.Format("{0}, ComputerName:{1}; Message:{2}; ErrorCode:{3}; ErrorType:{4}; StatusCode:{5}", failMessage, currentlySetComputerName, aex.Message, aex.ErrorCode, aex.GetType(), aex.StatusCode);
+                        var awsDirectoryEx = ex as AmazonServiceException;
+                        errorMessage = string.Format("{0}, ComputerName:{1}; Message:{2}; ErrorCode:{3}; ErrorType:{4}; StatusCode:{5}", 
+                            errorMessage,
+                            currentlySetComputerName,
+                            awsDirectoryEx.Message,
+                            awsDirectoryEx.ErrorCode, 
+                            awsDirectoryEx.GetType(), 
+                            awsDirectoryEx.StatusCode);
                     }
                     if (isDomainChanging)
                     {
-                        context.Log.Ec2Console(LoggingLevel.Error, failMessage);
+                        context.Log.Ec2Console(LoggingLevel.Warn, errorMessage);
                     }
                 }
+                Console.Error.WriteLine("Domain join failed with exception: {0}", errorMessage);
+                log.ErrorFormat("Domain join failed with exception: {0}", errorMessage);
 
-                Console.Error.WriteLine("Domain join failed with exception: {0}", failMessage);
-                log.ErrorFormat("Domain join failed with exception: {0}", failMessage);
                 log.Warn("Rolling back if necessary.");
+                // Runs after any failure or cancellation; the memento flags decide what the helper
+                // undoes, for example the rename when RequireComputerNameRollback is set.
                 // Runs for both failure and cancellation, using the memento filled in by
                 // ExecuteDomainJoin.
                 RollBackIfNecessary();
-                applyResult.ResultStandardOut = failMessage;
+
+                applyResult.ResultStandardOut = errorMessage;
             }
             finally
             {
@@ -300,7 +394,7 @@ namespace Amazon.ZalraLor.Config.Plugins.DomainJoin
             var suffixList = new LinkedList<string>();
 
             string[] domainList;
-            if (Ec2ConfigLibrary.Utils.Util.TryGetDnsSuffixList(out domainList))
+            if (UtilImpl.TryGetDnsSuffixList(out domainList))
             {
                 foreach (var domain in domainList)
                     suffixList.AddLast(domain);

@@ -1,62 +1,14 @@
 using System.Collections.Generic;
-using System.Linq;
 using Amazon.ZalraLor.Config.Impl;
+using Amazon.ZalraLor.Config.Plugins.DomainJoin.Impl;
 using Newtonsoft.Json;
 
 namespace Amazon.ZalraLor.Config.Plugins.DomainJoin.Model
 {
     /// <summary>
-    ///     Encapsulates the configuration of a network adapter.
-    /// </summary>
-    public class NetworkAdapterConfigurationDto
-    {
-        /// <summary>
-        /// Matches the WMI SettingID of the adapter; SetDnsServerAdresses finds the adapter by this
-        /// value, ignoring case.
-        /// </summary>
-        public string NetworkAdapterGuid { get; set; }
-
-        /// <summary>
-        /// GetNetworkAdapters keys its dictionary by this caption, so when two adapters share a
-        /// caption only the first one found is kept.
-        /// </summary>
-        public string Caption { get; set; }
-
-        /// <summary>
-        ///     Gets or sets a value indicating whether [obtain DNS server address automatically].
-        /// </summary>
-        /// <value><c>true</c> if [obtain DNS server address automatically]; otherwise, <c>false</c>.</value>
-        public bool ObtainDnsServerAddressAutomatically { get; set; }
-
-        /// <summary>
-        ///     Gets or sets the name of the DNS IP address.
-        /// </summary>
-        /// <value>The name of the DNS IP address.</value>
-        public IEnumerable<string> DnsIpAddress { get; set; }
-
-        /// <summary>
-        ///     Gets or sets a value indicating whether [IP enabled].
-        /// </summary>
-        /// <value><c>true</c> if [IP enabled]; otherwise, <c>false</c>.</value>
-        public bool IpEnabled { get; set; }
-
-        /// <summary>
-        ///     Returns a <see cref="System.String" /> that represents this instance.
-        /// </summary>
-        /// <returns>A <see cref="System.String" /> that represents this instance.</returns>
-        public override string ToString()
-        {
-            // DnsIpAddress must not be null here. GetNetworkAdapters always fills it, with an
-            // empty list when WMI reports no servers.
-            return string.Format(
-                "NetworkAdapterGuid: {0}, Caption: {1}, ObtainDnsServerAddressAutomatically: {2}, DnsIpAddress: {3}, IpEnabled: {4}",
-                NetworkAdapterGuid, Caption, ObtainDnsServerAddressAutomatically, string.Join(",", DnsIpAddress.ToArray()),
-                IpEnabled);
-        }
-    }
-
-    /// <summary>
     ///     Encapsulates the domain join details.
+    /// Bound from the plugin JSON; only directoryName is required by the serializer, while Validate
+    /// also requires a non-blank directoryId.
     /// </summary>
     public class DomainJoinDto
     {
@@ -94,6 +46,19 @@ namespace Amazon.ZalraLor.Config.Plugins.DomainJoin.Model
         /// <value>The name of the ip addresses.</value>
         [JsonProperty("dnsIpAddresses", Required = Required.Default)]
         public List<string> DnsIpAddresses { get; set; }
+
+        /// <summary>
+        /// Credentials are used only when both the key and secret are non-empty; the session token
+        /// is optional on top of them.
+        /// </summary>
+        [JsonProperty("awsAccessKeyId", Required = Required.AllowNull)]
+        public string awsAccessKeyId { get; set; }
+
+        [JsonProperty("awsSecretKeyId", Required = Required.AllowNull)]
+        public string awsSecretKeyId { get; set; }
+
+        [JsonProperty("awsSessionToken", Required = Required.AllowNull)]
+        public string awsSessionToken { get; set; }
 
         /// <summary>
         ///     Validates the this object instance.

@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using Amazon.ZalraLor.Config.Impl;
+using Amazon.ZalraLor.Config.Plugins.DomainJoin.Impl;
 using Newtonsoft.Json;
 
 namespace Amazon.ZalraLor.Config.Plugins.DomainJoin.Model

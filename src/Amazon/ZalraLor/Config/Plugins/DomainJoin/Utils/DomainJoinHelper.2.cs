@@ -1,3 +1,7 @@
+// Second copies of DomainJoinHelper's members that DomainJoinHelper.cs holds in their fuller or
+// equal form, kept as the first commit wrote them and left out of the build (see README).
+// Its LoadLibraryEx preload, DomainJoinWithMachineAccount, ResolveHostEntry and
+// DnsResolve(hostName, dnsIpAddresses) now stand in DomainJoinHelper.cs.
 using System;
 using System.Collections.Generic;
 using System.Configuration;
@@ -31,102 +35,12 @@ namespace Amazon.ZalraLor.Config.Plugins.DomainJoin.Utils
             this.log = log;
         }
 
-        [DllImport("kernel32.dll", EntryPoint = "LoadLibraryEx", SetLastError = true, CharSet = CharSet.Auto)]
-        private static extern IntPtr LoadLibraryEx(string lpLibFileName, IntPtr hReservedNull, LoadLibraryFlags dwFlags);
-
         [DllImport("netapi32.dll", CharSet = CharSet.Unicode)]
         private static extern uint NetJoinDomain(string lpServer, string lpDomain, string lpAccountOu, string lpAccount, string lpPassword, JoinOptions nameType);
 
         private const int RetryTimeoutMilliseconds = 500;
 
         private const string ComputerNameRegKey = @"SYSTEM\CurrentControlSet\Control\ComputerName\ComputerName";
-
-        /// <summary>
-        /// Returns the last NetJoinDomain status, where zero means joined. Only
-        /// ERROR_NO_SUCH_DOMAIN (0x54f) is retried with a 500 ms pause, and there are at most three
-        /// calls. Any other non-zero code still loops, but without a pause.
-        /// </summary>
-        public uint DomainJoinWithMachineAccount(string localServerName, string domainToJoin, string accountOrganizationalUnit, string password)
-        {
-            // While the NetJoinDomain method internally will automatically attempt to resolve
-            // its P/Invoke dependencies by searching in the System32 directory,
-            // several security updates have prevented this.
-            //
-            // The workaround is to preload netapi32.dll by making an alternative call to
-            // LoadLibraryEx to tell the Operating System to prioritize searching
-            // in the System32 directory.
-            //
-            // This ensures when NetJoinDomain is called, it will load the library from memory.
-            // See https://github.com/OpenCover/opencover/issues/376 for more details.
-            var libraryPtr = LoadLibraryEx(
-                "netapi32.dll",
-                IntPtr.Zero,
-                LoadLibraryFlags.LOAD_LIBRARY_SEARCH_SYSTEM32);
-
-            // A zero handle means the preload failed, so the method returns 1 before NetJoinDomain
-            // is ever called. The caller treats that as a failed join and moves on to the
-            // per-adapter retries, where the next call may load the library itself.
-            if (libraryPtr == IntPtr.Zero)
-            {
-                // Returning a non-zero error code.
-                // This allows upto a single retry to accomplish
-                // NetJoinDomain's call being the one to initially load.
-                return 1;
-            }
-
-
-            // The status starts as non-zero so that it reads as a failure if no call returns zero.
-            uint exitStatus = 1;
-            // Only statuses in this set get a pause before the next attempt.
-            var retryExitCodes = new HashSet<uint>
-            {
-                // ERROR_NO_SUCH_DOMAIN = 0x0000054f
-                0x54f
-            };
-
-            // With three attempts and a 500 ms pause, a domain that keeps being missing adds about
-            // one second of waiting per call. The caller may make this call once per adapter, so
-            // the delay grows with the adapter count.
-            for (int retryCount = 0; retryCount < 3; retryCount++)
-            {
-                // JoinOptions.NetSetupJoinDomain - Join a domain. If this value is not specified, the join is a computer name join.
-                // JoinOptions.NetSetupAcctDelete - Delete the computer account if the join fails.
-                // JoinOptions.NetSetupDomainJoinIfJoined - Join even if the computer is already joined.
-                // JoinOptions.NetSetupJoinUnsecure - Perform an unsecured join.
-                // JoinOptions.NetSetupMachinePwdPassed - Machine password is passed in lpPassword.
-                //
-                // JoinOptions.NetSetupJoinWithNewName - Rename the machine as part of the machine join.
-                // JoinOptions.NetSetupJoinReadonly - Perform a read-only computer account reuse join.
-                // JoinOptions.NetSetupDeferSpnSet - Set SPNs later
-                exitStatus = NetJoinDomain(localServerName, domainToJoin, accountOrganizationalUnit, null, password,
-                    JoinOptions.NetsetupJoinDomain | JoinOptions.NetsetupAcctDelete |
-                    JoinOptions.NetsetupDomainJoinIfJoined | JoinOptions.NetsetupJoinUnsecure |
-                    JoinOptions.NetsetupMachinePwdPassed | JoinOptions.NetsetupJoinWithNewName |
-                    JoinOptions.NetsetupJoinReadonly | JoinOptions.NetsetupDeferSpnSet);
-
-                log.Info("NetJoinDomain returned " + exitStatus);
-                if (exitStatus == 0u)
-                {
-                    break;
-                }
-                else
-                {
-                    // Inside the loop retryCount is always below 3, so only the status decides
-                    // whether to pause. There is also a pause after the third failed attempt, just
-                    // before the loop ends.
-                    if (retryExitCodes.Contains(exitStatus) && retryCount < 3)
-                    {
-                        log.InfoFormat(
-                            "NetJoinDomain failed. Will retry after {0} ms. Attempt={1}",
-                            RetryTimeoutMilliseconds,
-                            retryCount);
-                        Thread.Sleep(TimeSpan.FromMilliseconds(RetryTimeoutMilliseconds));
-                    }
-                }
-            }
-
-            return exitStatus;
-        }
 
         /// <summary>
         /// Appending "A1a!" makes the 18-character result hold at least one upper-case letter, one
@@ -162,11 +76,6 @@ namespace Amazon.ZalraLor.Config.Plugins.DomainJoin.Utils
         }
 
         [Flags]
-        private enum LoadLibraryFlags : uint
-        {
-            LOAD_LIBRARY_SEARCH_SYSTEM32 = 0x00000800
-        }
-
         /// <summary>
         /// The order matters: SetComputerNameEx reads this as the COMPUTER_NAME_FORMAT ordinal, so
         /// ComputerNamePhysicalDnsHostname must stay at 5.
@@ -372,31 +281,6 @@ namespace Amazon.ZalraLor.Config.Plugins.DomainJoin.Utils
             }
         }
 
-		/// <summary>
-		/// Returns true only if the name's A records include the DNS server's own address. A domain
-		/// name resolves to its controllers, so a match shows this server answers for the domain.
-		/// An empty answer returns false.
-		/// </summary>
-		public bool ResolveHostEntry(string hostName, string dnsIpAddress, TransportType transportType = TransportType.Udp)
-		{
-			log.DebugFormat("Communication protocol used to retrieve dns ip addresses : {0}.", transportType);
-			Resolver resolver = new Resolver(dnsIpAddress) { TransportType = transportType };
-			var entry = resolver.GetHostEntry(hostName);
-
-			if (entry.AddressList.Length != 0)
-			{
-				var ipAddressList = entry.AddressList.Select(ip => ip.ToString()).ToArray();
-				log.DebugFormat("Dnsresolve returned dns addresses = {0}", string.Join(",", ipAddressList));
-				if (ipAddressList.Any(a => string.Equals(a, dnsIpAddress, StringComparison.OrdinalIgnoreCase)))
-				{
-					log.DebugFormat("Found dnsIpaddress {0} in returned list of dns ip addresses.", dnsIpAddress);
-					return true;
-				}
-			}
-
-			return false;
-		}
-
         public IDictionary<string, NetworkAdapterConfigurationDto> GetNetworkAdapters()
         {
             log.Debug("Retrieving network adapter configurations that are IP Enabled.");
@@ -561,42 +445,6 @@ namespace Amazon.ZalraLor.Config.Plugins.DomainJoin.Utils
             }
 
             log.DebugFormat("Resolving returned: {0}", status);
-            return status;
-        }
-
-        /// <summary>
-        /// Tries each server in order until one passes ResolveHostEntry. Each server gets three
-        /// rounds of UDP then TCP, so a server that never answers costs up to six queries.
-        /// </summary>
-        public bool DnsResolve(string hostName, IEnumerable<string> dnsIpAddresses)
-        {
-            var status = false;
-
-            log.DebugFormat("Resolving the directory {0} with {1}", hostName, string.Join(",", dnsIpAddresses.ToArray()));
-
-            foreach (var dnsIpAddresse in dnsIpAddresses)
-            {
-                // If one of the dns address resolved hostname, then stop this process and domain join the instance.
-                if (status)
-                    break;
-
-                // Try both TransportType Udp and Tcp, and retry three times for each type.
-                for (var i = 0; i < 3; i++)
-                {
-                    status = ResolveHostEntry(hostName, dnsIpAddresse);
-
-                    if (status)
-                        break;
-
-                    status = ResolveHostEntry(hostName, dnsIpAddresse, TransportType.Tcp);
-
-					if (status)
-						break;
-
-					log.DebugFormat("Didn't find dnsIpaddress {0} in returned list of dns ip addresses.", dnsIpAddresse);
-                }
-            }
-            log.DebugFormat("Resolving the directory returned : {0}", status);
             return status;
         }
 

@@ -12,12 +12,15 @@ namespace Amazon.ZalraLor.Config.Plugins.DomainJoin.Utils
     using System.Web.Security;
     using Amazon.ZalraLor.Config.Contracts;
     using Amazon.ZalraLor.Config.Impl;
+    using Amazon.ZalraLor.Config.Plugins.DomainJoin.Impl;
     using Amazon.ZalraLor.Config.Plugins.DomainJoin.Model;
     using Heijden.DNS;
     using Microsoft.Win32;
 
     /// <summary>
     ///     Methos that do the actual domain join for windows System
+    /// Joins this machine to a domain through netapi32, and reads or changes adapter DNS settings
+    /// and the computer name so the join can be retried per adapter and undone afterwards.
     /// </summary>
     public class DomainJoinHelper : IDomainJoinHelper
     {
@@ -62,64 +65,10 @@ namespace Amazon.ZalraLor.Config.Plugins.DomainJoin.Utils
         }
 
         /// <summary>
-        ///     Tries to use the NetJoinDomain function to join machine to the domain provided.
-        /// </summary>
-        /// <param name="localServerName">The name of the server. Normally its local machine name</param>
-        /// <param name="domainToJoin">The name of the domain.</param>
-        /// <param name="accountOrganizationalUnit">The account ou.</param>
-        /// <param name="password">The password.</param>
-        /// <returns>
-        ///     a populated list of REturns error code which corresponds to:
-        ///     http://msdn.microsoft.com/en-us/library/windows/desktop/ms681382%28v=vs.85%29.aspx
-        /// </returns>
-        public uint DomainJoinWithMachineAccount(
-            string localServerName,
-            string domainToJoin,
-            string accountOrganizationalUnit,
-            string password)
-        {
-            // Starts nonzero so a caller never sees success unless a call really returned zero.
-            uint ret = 1;
-            // Any nonzero result is retried, up to three calls in total. Only codes in this set
-            // add a pause before the next call.
-            var retryExitCodes = new HashSet<uint> { 1355 };
-            for (var retryCount = 0; retryCount < 3; retryCount++)
-            {
-                // lpAccount is null because NetsetupMachinePwdPassed with NetsetupJoinUnsecure
-                // makes the password the machine account's own password. The combined flags are
-                // 0x1|0x4|0x20|0x40|0x80|0x400|0x800|0x10000000 = 0x10000CE5.
-                ret = NetJoinDomain(
-                    localServerName,
-                    domainToJoin,
-                    accountOrganizationalUnit,
-                    null,
-                    password,
-                    JoinOptions.NetsetupJoinDomain | JoinOptions.NetsetupAcctDelete |
-                    JoinOptions.NetsetupDomainJoinIfJoined | JoinOptions.NetsetupJoinUnsecure |
-                    JoinOptions.NetsetupMachinePwdPassed | JoinOptions.NetsetupJoinWithNewName |
-                    JoinOptions.NetsetupJoinReadonly | JoinOptions.NetsetupDeferSpnSet);
-                log.Info("NetJoinDomain returned " + ret);
-                if (ret == 0)
-                {
-                    break;
-                }
-
-                if (retryExitCodes.Contains(ret) && retryCount < 3)
-                {
-                    log.InfoFormat(
-                        "NetJoinDomain failed. Will retry after {0} ms. Attempt={1}",
-                        RetryTimeoutMilliseconds,
-                        retryCount);
-                    Thread.Sleep(TimeSpan.FromMilliseconds(RetryTimeoutMilliseconds));
-                }
-            }
-
-            // After three failures this is the code of the last call.
-            return ret;
-        }
-
-        /// <summary>
         ///     Generates the password.
+        /// Appending "A1a!" makes the 18-character result hold at least one upper-case letter, one
+        /// lower-case letter, one digit and one symbol. GeneratePassword(14, 4) on its own fixes
+        /// only the length and the count of non-alphanumeric characters.
         /// </summary>
         /// <returns>An 18 char length random password</returns>
         public string GeneratePassword()
@@ -128,11 +77,16 @@ namespace Amazon.ZalraLor.Config.Plugins.DomainJoin.Utils
             // GeneratePassword(14, 4) gives 14 characters with at least 4 non-alphanumeric ones.
             // The fixed suffix adds an upper-case letter, a digit, a lower-case letter and a
             // symbol, so the result is 18 characters and always holds all four kinds.
+            // Pad with extra text to ensure policy compliance. Should
+            // not be necessary, but requirements seem a little squirrely around passwords.
             return Membership.GeneratePassword(14, 4) + "A1a!";
         }
 
         /// <summary>
         ///     Gets the current name of the computer.
+        /// Reads the active computer name from the registry. This can differ from a pending name
+        /// set by RenameComputer that waits for a reboot. Returns null if the value is missing or
+        /// not a string.
         /// </summary>
         /// <returns><value>ComputerName</value>  of the system.</returns>
         /// <exception cref="System.Exception">Registry location is not readable.</exception>
@@ -160,11 +114,17 @@ namespace Amazon.ZalraLor.Config.Plugins.DomainJoin.Utils
         {
             // The primary DNS suffix of this host; it can be empty when the machine is in no
             // domain.
+            // Returns the primary DNS suffix from IP global properties. This can be empty on a
+            // machine that is not in a domain.
             return IPGlobalProperties.GetIPGlobalProperties().DomainName;
         }
 
         /// <summary>
         /// Set the DNS servers of the adapter.
+        /// Sets the DNS order on the IP-enabled adapter whose SettingID matches the DTO's GUID,
+        /// ignoring case. The source is chosen in this order: the given servers if there are any,
+        /// then DHCP (null) if the DTO says DNS was automatic, and otherwise the DTO's saved list.
+        /// Calling it with no servers therefore restores the captured state.
         /// </summary>
         /// <param name="adapter">The adapter.</param>
         /// <param name="dnsServers">The dns servers.</param>
@@ -198,6 +158,9 @@ namespace Amazon.ZalraLor.Config.Plugins.DomainJoin.Utils
                                     using (var newDnS =
                                         item.GetMethodParameters("SetDNSServerSearchOrder"))
                                     {
+                                        // If the method parameters come back null, the adapter is
+                                        // not counted as found, and the call ends in the
+                                        // InvalidDataException below.
                                         if (newDnS != null)
                                         {
                                             // Supplied servers win; an empty list counts as none.
@@ -218,6 +181,8 @@ namespace Amazon.ZalraLor.Config.Plugins.DomainJoin.Utils
                                                     adapter.Caption);
                                                 // A null search order makes the adapter take its DNS
                                                 // servers from DHCP again.
+                                                // A null search order tells WMI to go back to
+                                                // getting DNS servers through DHCP.
                                                 newDnS["DNSServerSearchOrder"] = null;
                                             }
                                             else
@@ -231,6 +196,9 @@ namespace Amazon.ZalraLor.Config.Plugins.DomainJoin.Utils
                                                 newDnS["DNSServerSearchOrder"] = adapter.DnsIpAddress.ToArray();
                                             }
 
+                                            // The WMI return value is not checked. Only an
+                                            // exception from InvokeMethod counts as a failure
+                                            // here.
                                             item.InvokeMethod("SetDNSServerSearchOrder", newDnS, null);
                                             modified = true;
                                             // Only the first matching adapter is changed.
@@ -252,6 +220,7 @@ namespace Amazon.ZalraLor.Config.Plugins.DomainJoin.Utils
             }
 
             // if no adapter was found with the input adapter config throw an error
+            // This is raised outside the try, so this case is not logged as a WMI error.
             if (!modified)
             {
                 throw new InvalidDataException("Unable to Set Dns address of the adapter. Please check the provided arguments.");
@@ -260,6 +229,9 @@ namespace Amazon.ZalraLor.Config.Plugins.DomainJoin.Utils
 
         /// <summary>
         /// Tries to domain join the host using the preconfigured settings then evaluates each interface and tries to domain join.
+        /// First tries the join with the current DNS settings. If that fails, it points each
+        /// adapter in turn at the given DNS servers and tries again, putting each adapter back the
+        /// way it was after a failure. It throws if no attempt returns zero.
         /// </summary>
         /// <param name="desiredComputerName">The desired machine name.</param>
         /// <param name="domainJoinDto">The domain join Dto.</param>
@@ -290,6 +262,7 @@ namespace Amazon.ZalraLor.Config.Plugins.DomainJoin.Utils
             string desiredDirectoryOU = domainJoinDto.DesiredDirectoryOu;
             // An empty or whitespace OU becomes null, which lets NetJoinDomain place the account
             // in the domain's default computers container.
+            // A blank OU becomes null so that NetJoinDomain uses the domain's default container.
             if (desiredDirectoryOU.IsNullOrWhiteSpace())
             {
                 desiredDirectoryOU = null;
@@ -301,10 +274,14 @@ namespace Amazon.ZalraLor.Config.Plugins.DomainJoin.Utils
             log.InfoFormat("Environment.MachineName={0}, desiredComputerName = {1}", Environment.MachineName, desiredComputerName);
             // Example: MachineName HOST-A with desired name web01 joins as HOST-A, and web01
             // applies after the restart.
+            // If a new name is wanted, the join runs under the current name and the rename happens
+            // later. The machine account is therefore created under the current name.
             if (!string.Equals(Environment.MachineName, desiredComputerName, StringComparison.OrdinalIgnoreCase))
             {
                 log.InfoFormat("Machine will get renamed from {0} to {1} pending reboot.", Environment.MachineName, desiredComputerName);
 
+                // Override Computer name during Domain join. We need to rename computer before joining the domain.
+                // Hence set it and then rename computer after joining domain
                 // Don't set the desiredComputerName in the machine.
                 computerthistime = Environment.MachineName;
             }
@@ -327,6 +304,8 @@ namespace Amazon.ZalraLor.Config.Plugins.DomainJoin.Utils
 
                 // Set false so RollBackIfNecessary will restore the adapter whose DNS is changed
                 // below.
+                // Marking the name as not auto-resolved lets RollBackIfNecessary restore the
+                // adapter that was changed last.
                 domainJoinMemento.DirectoryNameAutoResolved = false;
                 log.Debug("Evaluating network adapters one by one that can domain join the provided directoryName.");
 
@@ -336,9 +315,14 @@ namespace Amazon.ZalraLor.Config.Plugins.DomainJoin.Utils
                     log.Debug("Evaluating adapter : " + adapterKvp.Value.Caption);
                     // Recorded before the DNS change, so a rollback targets this adapter even if
                     // the change or the join throws.
+                    // This is recorded before the DNS change, so a throw partway through still
+                    // leaves an adapter that rollback can restore.
                     domainJoinMemento.AdapterToRollback = adapterKvp.Value;
+                    domainJoinMemento.RequireDnsIpAddressesRollback = true;
 
                     // 2. Update the DNS ip addresses in the network adapter we are handling.
+                    // If DnsIpAddresses is null or empty, this resets the adapter to its saved
+                    // settings rather than giving it new servers.
                     this.SetDnsServerAdresses(adapterKvp.Value, domainJoinDto.DnsIpAddresses);
 
                     log.Info("Performing domain join");
@@ -364,6 +348,8 @@ namespace Amazon.ZalraLor.Config.Plugins.DomainJoin.Utils
                     log.Debug("Reverting settings of adapter: {0} " + adapterKvp.Value.Caption);
                     // A failed adapter is put back before the next one is tried, so at most one
                     // adapter carries the supplied servers at a time.
+                    // The adapter is put back so that only the successful adapter keeps the
+                    // new DNS. AdapterToRollback still points to it afterwards.
                     this.SetDnsServerAdresses(adapterKvp.Value, null);
                 }
             }
@@ -406,6 +392,8 @@ namespace Amazon.ZalraLor.Config.Plugins.DomainJoin.Utils
                                 // the WMI search order.
                                 bool isAutoDns = this.ObtainDnsServerAddressAutomatically(
                                     (string)managementObject["SettingID"]);
+                                // WMI returns null when no static or DHCP servers are listed, and
+                                // that gives an empty list.
                                 object dnsObj = managementObject.Properties["DNSServerSearchOrder"].Value;
 
                                 var dnsServerAddresses = new List<string>();
@@ -427,6 +415,8 @@ namespace Amazon.ZalraLor.Config.Plugins.DomainJoin.Utils
                                 };
 
                                 log.DebugFormat("NetworkAdapter : {0}", networkAdapterConfiguration);
+                                // Adapters are keyed by caption, so if two share a caption, only
+                                // the first one listed is kept.
                                 if (!networkAdapterConfigurations.ContainsKey(caption))
                                 {
                                     networkAdapterConfigurations.Add(caption, networkAdapterConfiguration);
@@ -454,6 +444,8 @@ namespace Amazon.ZalraLor.Config.Plugins.DomainJoin.Utils
 
         /// <summary>
         ///     Gets a value indicating whether [obtain DNS server address automatically].
+        /// Treats a missing or empty NameServer value as DHCP-assigned DNS. Returns false if the
+        /// interface key is absent.
         /// </summary>
         /// <param name="adapterGuid">The adapter GUID.</param>
         /// <returns>
@@ -501,6 +493,9 @@ namespace Amazon.ZalraLor.Config.Plugins.DomainJoin.Utils
 
         /// <summary>
         ///     Evalutes network enviornment and determines is reqd changes are met.
+        /// Records whether the domain resolves with the current settings. If it does not, the given
+        /// DNS servers must resolve it, or this throws. When there are no given servers, it returns
+        /// without checking further.
         /// </summary>
         /// <param name="domainJoinDto">The domain join Dto.</param>
         /// <param name="memento">The memento.</param>
@@ -552,6 +547,8 @@ namespace Amazon.ZalraLor.Config.Plugins.DomainJoin.Utils
 
         /// <summary>
         ///     Resolves the specified domain name.
+        /// Tries up to three fresh resolver queries against the system DNS. Returns true as soon as
+        /// any address comes back.
         /// </summary>
         /// <param name="hostName">The host name.</param>
         /// <returns>
@@ -579,64 +576,9 @@ namespace Amazon.ZalraLor.Config.Plugins.DomainJoin.Utils
         }
 
         /// <summary>
-        /// Resolves the specified domain name with the specified dns ipAddress.
-        /// </summary>
-        /// <param name="hostName">The host name.</param>
-        /// <param name="dnsIpAddresses">The Dns Ip Addresses of the dns servers.</param>
-        /// <returns>
-        ///   <c>true</c> if resolved; otherwise, <c>false</c>.
-        /// </returns>
-        public bool DnsResolve(string hostName, IEnumerable<string> dnsIpAddresses)
-        {
-            bool resolved = false;
-            log.DebugFormat("Resolving the directory {0} with {1}", hostName, string.Join(",", dnsIpAddresses.ToArray()));
-            // Servers are tried in order until one passes; an empty list returns false.
-            foreach (string dnsIpAddress in dnsIpAddresses)
-            {
-                if (resolved)
-                {
-                    break;
-                }
-
-                var resolver = new Resolver(dnsIpAddress);
-                // Up to three lookups per server.
-                for (int resolveLoop = 0; resolveLoop < 3;
-                     resolveLoop++)
-                {
-                    IPHostEntry retval = resolver.Resolve(hostName);
-                    if (retval.AddressList.Length != 0)
-                    {
-                        var resolvedAddresses = retval.AddressList.Select(ip => ip.ToString()).ToArray();
-
-                        // incase any of the retvals match the dnsIpAddress we are ok.
-                        log.DebugFormat(
-                            "Dnsresolve returned dns addresses = {0}",
-                            string.Join(",", resolvedAddresses));
-                        if (resolvedAddresses.Any(a => string.Equals(a, dnsIpAddress, StringComparison.OrdinalIgnoreCase)))
-                        {
-                            log.DebugFormat(
-                                "Found dnsIpaddress {0} in returned list of dns ip addresses.",
-                                dnsIpAddress);
-
-                            resolved = true;
-                            break;
-                        }
-                        else
-                        {
-                            log.DebugFormat(
-                                "Didn't find dnsIpaddress {0} in returned list of dns ip addresses.",
-                                dnsIpAddress);
-                        }
-                    }
-                }
-            }
-
-            log.DebugFormat("Resolving the directory returned : {0}", resolved);
-            return resolved;
-        }
-
-        /// <summary>
         ///     Rolls back the computer name and the modified adapter settings if necessary.
+        /// The computer name is restored first and independently of DNS. A failed rename is only
+        /// logged, so DNS can still be rolled back.
         /// </summary>
         /// <param name="domainJoinMemento">The domain join memento.</param>
         public void RollBackIfNecessary(IDomainJoinMemento domainJoinMemento)
@@ -658,6 +600,8 @@ namespace Amazon.ZalraLor.Config.Plugins.DomainJoin.Utils
             }
 
             // only if the ip address of the domain was explicitly provided as part of arguments with a correct domain name we should rollback.
+            // If the name resolved with the original settings, the adapters were never changed in
+            // the join path, so there is nothing to restore.
             if (domainJoinMemento.DirectoryNameAutoResolved)
             {
                 log.Debug("Roll back not required ");
@@ -674,6 +618,8 @@ namespace Amazon.ZalraLor.Config.Plugins.DomainJoin.Utils
 
         /// <summary>
         /// Renames the computer.
+        /// Sets the physical DNS hostname, which also sets the NetBIOS name. The new name takes
+        /// effect only after a reboot. Returns false if the API call fails.
         /// </summary>
         /// <param name="desiredComputerName">Name of the desired computer.</param>
         public bool RenameComputer(string desiredComputerName)
@@ -689,6 +635,8 @@ namespace Amazon.ZalraLor.Config.Plugins.DomainJoin.Utils
             /// <summary>
             /// Values must follow the Windows COMPUTER_NAME_FORMAT order, since SetComputerNameEx
             /// receives them as integers.
+            /// The order matters: SetComputerNameEx reads this as the COMPUTER_NAME_FORMAT ordinal, so
+            /// ComputerNamePhysicalDnsHostname must stay at 5.
             /// </summary>
             ComputerNameNetBIOS = 0,
             ComputerNameDnsHostname = 1,
@@ -717,6 +665,189 @@ namespace Amazon.ZalraLor.Config.Plugins.DomainJoin.Utils
             NetsetupJoinWithNewName = 0x400,
             NetsetupJoinReadonly = 0x800,
             NetsetupDeferSpnSet = 0x10000000
+        }
+
+        [DllImport("kernel32.dll", EntryPoint = "LoadLibraryEx", SetLastError = true, CharSet = CharSet.Auto)]
+        private static extern IntPtr LoadLibraryEx(string lpLibFileName, IntPtr hReservedNull, LoadLibraryFlags dwFlags);
+
+        /// <summary>
+        ///     Tries to use the NetJoinDomain function to join machine to the domain provided.
+        /// Returns the last NetJoinDomain status, where zero means joined. Only
+        /// ERROR_NO_SUCH_DOMAIN (0x54B) is retried with a 500 ms pause, and there are at most three
+        /// calls. Any other non-zero code still loops, but without a pause.
+        /// </summary>
+        /// <param name="localServerName">The name of the server. Normally its local machine name</param>
+        /// <param name="domainToJoin">The name of the domain.</param>
+        /// <param name="accountOrganizationalUnit">The account ou.</param>
+        /// <param name="password">The password.</param>
+        /// <returns>
+        ///     a populated list of REturns error code which corresponds to:
+        ///     http://msdn.microsoft.com/en-us/library/windows/desktop/ms681382%28v=vs.85%29.aspx
+        /// </returns>
+        public uint DomainJoinWithMachineAccount(string localServerName, string domainToJoin, string accountOrganizationalUnit, string password)
+        {
+            // While the NetJoinDomain method internally will automatically attempt to resolve
+            // its P/Invoke dependencies by searching in the System32 directory,
+            // several security updates have prevented this.
+            //
+            // The workaround is to preload netapi32.dll by making an alternative call to
+            // LoadLibraryEx to tell the Operating System to prioritize searching
+            // in the System32 directory.
+            //
+            // This ensures when NetJoinDomain is called, it will load the library from memory.
+            // See https://github.com/OpenCover/opencover/issues/376 for more details.
+            var libraryPtr = LoadLibraryEx(
+                "netapi32.dll",
+                IntPtr.Zero,
+                LoadLibraryFlags.LOAD_LIBRARY_SEARCH_SYSTEM32);
+
+            // A zero handle means the preload failed, so the method returns 1 before NetJoinDomain
+            // is ever called. The caller treats that as a failed join and moves on to the
+            // per-adapter retries, where the next call may load the library itself.
+            if (libraryPtr == IntPtr.Zero)
+            {
+                // Returning a non-zero error code.
+                // This allows upto a single retry to accomplish
+                // NetJoinDomain's call being the one to initially load.
+                return 1;
+            }
+
+
+            // The status starts as non-zero so that it reads as a failure if no call returns zero.
+            // Starts nonzero so a caller never sees success unless a call really returned zero.
+            uint exitStatus = 1;
+            // Only statuses in this set get a pause before the next attempt.
+            // Any nonzero result is retried, up to three calls in total. Only codes in this set
+            // add a pause before the next call.
+            var retryExitCodes = new HashSet<uint>
+            {
+                // ERROR_NO_SUCH_DOMAIN = 0x0000054B (1355)
+                0x54B
+            };
+
+            // With three attempts and a 500 ms pause, a domain that keeps being missing adds about
+            // one second of waiting per call. The caller may make this call once per adapter, so
+            // the delay grows with the adapter count.
+            for (int retryCount = 0; retryCount < 3; retryCount++)
+            {
+                // JoinOptions.NetSetupJoinDomain - Join a domain. If this value is not specified, the join is a computer name join.
+                // JoinOptions.NetSetupAcctDelete - Delete the computer account if the join fails.
+                // JoinOptions.NetSetupDomainJoinIfJoined - Join even if the computer is already joined.
+                // JoinOptions.NetSetupJoinUnsecure - Perform an unsecured join.
+                // JoinOptions.NetSetupMachinePwdPassed - Machine password is passed in lpPassword.
+                //
+                // JoinOptions.NetSetupJoinWithNewName - Rename the machine as part of the machine join.
+                // JoinOptions.NetSetupJoinReadonly - Perform a read-only computer account reuse join.
+                // JoinOptions.NetSetupDeferSpnSet - Set SPNs later
+                //
+                // lpAccount is null because NetsetupMachinePwdPassed with NetsetupJoinUnsecure
+                // makes the password the machine account's own password. The combined flags are
+                // 0x1|0x4|0x20|0x40|0x80|0x400|0x800|0x10000000 = 0x10000CE5.
+                exitStatus = NetJoinDomain(localServerName, domainToJoin, accountOrganizationalUnit, null, password,
+                    JoinOptions.NetsetupJoinDomain | JoinOptions.NetsetupAcctDelete |
+                    JoinOptions.NetsetupDomainJoinIfJoined | JoinOptions.NetsetupJoinUnsecure |
+                    JoinOptions.NetsetupMachinePwdPassed | JoinOptions.NetsetupJoinWithNewName |
+                    JoinOptions.NetsetupJoinReadonly | JoinOptions.NetsetupDeferSpnSet);
+
+                log.Info("NetJoinDomain returned " + exitStatus);
+                if (exitStatus == 0u)
+                {
+                    break;
+                }
+                else
+                {
+                    // Inside the loop retryCount is always below 3, so only the status decides
+                    // whether to pause. There is also a pause after the third failed attempt, just
+                    // before the loop ends.
+                    if (retryExitCodes.Contains(exitStatus) && retryCount < 3)
+                    {
+                        log.InfoFormat(
+                            "NetJoinDomain failed. Will retry after {0} ms. Attempt={1}",
+                            RetryTimeoutMilliseconds,
+                            retryCount);
+                        Thread.Sleep(TimeSpan.FromMilliseconds(RetryTimeoutMilliseconds));
+                    }
+                }
+            }
+
+            // After three failures this is the code of the last call.
+            return exitStatus;
+        }
+
+        [Flags]
+        private enum LoadLibraryFlags : uint
+        {
+            LOAD_LIBRARY_SEARCH_SYSTEM32 = 0x00000800
+        }
+
+		/// <summary>
+		/// Returns true only if the name's A records include the DNS server's own address. A domain
+		/// name resolves to its controllers, so a match shows this server answers for the domain.
+		/// An empty answer returns false.
+		/// </summary>
+		public bool ResolveHostEntry(string hostName, string dnsIpAddress, TransportType transportType = TransportType.Udp)
+		{
+			log.DebugFormat("Communication protocol used to retrieve dns ip addresses : {0}.", transportType);
+			Resolver resolver = new Resolver(dnsIpAddress) { TransportType = transportType };
+			var entry = resolver.GetHostEntry(hostName);
+
+			if (entry.AddressList.Length != 0)
+			{
+				// incase any of the retvals match the dnsIpAddress we are ok.
+				var ipAddressList = entry.AddressList.Select(ip => ip.ToString()).ToArray();
+				log.DebugFormat("Dnsresolve returned dns addresses = {0}", string.Join(",", ipAddressList));
+				if (ipAddressList.Any(a => string.Equals(a, dnsIpAddress, StringComparison.OrdinalIgnoreCase)))
+				{
+					log.DebugFormat("Found dnsIpaddress {0} in returned list of dns ip addresses.", dnsIpAddress);
+					return true;
+				}
+			}
+
+			return false;
+		}
+
+        /// <summary>
+        /// Resolves the specified domain name with the specified dns ipAddress.
+        /// Tries each server in order until one passes ResolveHostEntry. Each server gets three
+        /// rounds of UDP then TCP, so a server that never answers costs up to six queries.
+        /// </summary>
+        /// <param name="hostName">The host name.</param>
+        /// <param name="dnsIpAddresses">The Dns Ip Addresses of the dns servers.</param>
+        /// <returns>
+        ///   <c>true</c> if resolved; otherwise, <c>false</c>.
+        /// </returns>
+        public bool DnsResolve(string hostName, IEnumerable<string> dnsIpAddresses)
+        {
+            var status = false;
+
+            log.DebugFormat("Resolving the directory {0} with {1}", hostName, string.Join(",", dnsIpAddresses.ToArray()));
+
+            // Servers are tried in order until one passes; an empty list returns false.
+            foreach (var dnsIpAddresse in dnsIpAddresses)
+            {
+                // If one of the dns address resolved hostname, then stop this process and domain join the instance.
+                if (status)
+                    break;
+
+                // Try both TransportType Udp and Tcp, and retry three times for each type.
+                // Up to three lookups per server.
+                for (var i = 0; i < 3; i++)
+                {
+                    status = ResolveHostEntry(hostName, dnsIpAddresse);
+
+                    if (status)
+                        break;
+
+                    status = ResolveHostEntry(hostName, dnsIpAddresse, TransportType.Tcp);
+
+					if (status)
+						break;
+
+					log.DebugFormat("Didn't find dnsIpaddress {0} in returned list of dns ip addresses.", dnsIpAddresse);
+                }
+            }
+            log.DebugFormat("Resolving the directory returned : {0}", status);
+            return status;
         }
     }
 }

@@ -5,6 +5,8 @@ namespace Amazon.ZalraLor.Config.Plugins.DomainJoin.Utils
 {
     /// <summary>
     ///     Represents the data that needs to be reset in the rollback step.
+    /// Holds the state saved before changes, plus flags saying which changes must be undone if the
+    /// join fails.
     /// </summary>
     public class DomainJoinMemento : IDomainJoinMemento
     {
@@ -59,11 +61,14 @@ namespace Amazon.ZalraLor.Config.Plugins.DomainJoin.Utils
 
         /// <summary>
         ///     Gets or sets wheter DnsIpAddress Roll back is required
+        /// This flag is set before we start modifying the DNS
+        /// entries of network adapters
         /// </summary>
         public bool RequireDnsIpAddressesRollback { get; set; }
 
         /// <summary>
         ///     Gets or sets wheter ComputerName Roll back is required
+        /// Set only after a rename has succeeded; rollback then restores ComputerName.
         /// </summary>
         public bool RequireComputerNameRollback { get; set; }
     }

@@ -8,12 +8,20 @@ namespace Amazon.ZalraLor.Config.Plugins.DomainJoin.Utils
     /// <summary>
     /// Machine-level operations the plugin uses for renaming, DNS checks, joining and rollback. The
     /// plugin accepts a substitute through its constructor.
+    /// Covers DNS checks, domain join, renaming and rollback so callers can substitute a test
+    /// double.
     /// </summary>
     public interface IDomainJoinHelper
     {
         bool DnsResolve(string hostName);
+        /// <summary>
+        /// Same check as the one-argument overload, but limited to the given DNS servers.
+        /// </summary>
         bool DnsResolve(string hostName, IEnumerable<string> dnsIpAddresses);
         uint DomainJoinWithMachineAccount(string localServerName, string domainToJoin, string accountOrganizationalUnit, string password);
+        /// <summary>
+        /// The memento records changed adapter and name state so RollBackIfNecessary can undo it.
+        /// </summary>
         void EvaluateNetworkAdaptersAndDomainJoin(DomainJoinDto domainJoinDto, IDomainJoinMemento memento, string desiredComputerName, string accountCreationPassword);
         void EvaluateNetworkEnvironment(DomainJoinDto domainJoinDto, IDomainJoinMemento memento);
         string GeneratePassword();

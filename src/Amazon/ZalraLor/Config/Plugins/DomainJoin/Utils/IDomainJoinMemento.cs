@@ -6,9 +6,14 @@ namespace Amazon.ZalraLor.Config.Plugins.DomainJoin.Utils
     /// <summary>
     /// Holds the original domain, adapters and computer name, so a failed or cancelled join can be
     /// restored.
+    /// Captures pre-join state; each Require flag tells rollback which saved value to restore.
     /// </summary>
     public interface IDomainJoinMemento
     {
+        /// <summary>
+        /// Adapter settings as they were before DNS changes, used when
+        /// RequireDnsIpAddressesRollback is set.
+        /// </summary>
         NetworkAdapterConfigurationDto AdapterToRollback { get; set; }
         string CaptionOfNetworkAdapterModified { get; set; }
         bool DirectoryNameAutoResolved { get; set; }
@@ -19,8 +24,12 @@ namespace Amazon.ZalraLor.Config.Plugins.DomainJoin.Utils
         /// </summary>
         bool RequireDnsIpAddressesRollback { get; set; }
 
+        // rename computer
         string ComputerName { get; set; }
 
+        /// <summary>
+        /// When true, rollback restores ComputerName.
+        /// </summary>
         bool RequireComputerNameRollback { get; set; }
 
     }
