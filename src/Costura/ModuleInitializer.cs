@@ -1,7 +1,5 @@
 using System.Runtime.CompilerServices;
 
-[assembly: log4net.Config.XmlConfigurator]
-
 namespace Costura
 {
     /// <summary>

@@ -23,6 +23,9 @@ namespace Ec2Config.DomainJoin
         /// <param name="args"></param>
         public static void Main(string[] args)
         {
+            // log4net reads App.config here rather than through an assembly attribute: Mono resolves
+            // assembly attributes before the Costura loader is attached, which would lose log4net.
+            log4net.Config.XmlConfigurator.Configure();
             var ec2SDomainJoin = new Ec2SDomainJoin();
             pluginApplyContext = new PluginApplyContext();
 
