@@ -376,7 +376,7 @@ namespace Amazon.ZalraLor.Config.Plugins.DomainJoin
                 SetDNSSuffixes();
                 // A reboot is required for the join and the rename to take effect.
                 applyResult.Status = ResultStatus.PassedAndReboot;
-                applyResult.ResultStandardOut =
+                applyResult.ResultStandardOut +=
                     string.Format("Domain join succeeded. computerName:{0} ,domain:{1}, ", currentlySetComputerName,
                                   desiredDomainName);
                 context.Log.Ec2Console(LoggingLevel.Info, string.Format("The instance successfully joined the domain. "));
