@@ -68,6 +68,10 @@ namespace Amazon.ZalraLor.Config.Plugins.DomainJoin
             get { return PluginName; }
         }
 
+        /// <summary>
+        /// Creates missing collaborators only after Apply has set the log, because DomainJoinHelper
+        /// and PluginStopPolicy are given it at construction.
+        /// </summary>
         [SuppressMessage("Microsoft.Reliability", "CA2000:Dispose objects before losing scope")]
         private void ResolveDependencies()
         {
@@ -88,24 +92,12 @@ namespace Amazon.ZalraLor.Config.Plugins.DomainJoin
         }
 
         /// <summary>
-        /// Creates missing collaborators only after Apply has set the log, because DomainJoinHelper
-        /// and PluginStopPolicy are given it at construction.
+        /// Creates the directory service client, when none was injected, once the configuration
+        /// with its keys is parsed.
         /// </summary>
         [SuppressMessage("Microsoft.Reliability", "CA2000:Dispose objects before losing scope")]
         private void ResolveDependencies(DomainJoinDto domainJoinDto)
         {
-            if (domainJoinHelper == null)
-            {
-                domainJoinHelper = new DomainJoinHelper(log);
-            }
-            if (domainJoinMemento == null)
-            {
-                domainJoinMemento = new DomainJoinMemento();
-            }
-            if (stopPolicy == null)
-            {
-                stopPolicy = new PluginStopPolicy(log);
-            }
             if (amazonGalaxyServiceClient == null)
             {
                 log.Debug("creating IAmazonGalaxyService Client");
