@@ -15,7 +15,6 @@ namespace DomainJoin.Tests
     [Collection("stand-ins")]
     public class JobTests
     {
-        private const string Join = "--directory-id " + StandIns.DirectoryId + " --directory-name " + StandIns.DirectoryName;
         private readonly StandIns standIns;
 
         public JobTests(StandIns standIns)
@@ -39,8 +38,8 @@ namespace DomainJoin.Tests
         }
 
         [Theory]
-        [InlineData("--bogus x " + Join, "Option '--bogus' is not recognised.")]
-        [InlineData(Join + " --directory-ou", "Option '--directory-ou' needs a value.")]
+        [InlineData("--bogus x " + StandIns.Join, "Option '--bogus' is not recognised.")]
+        [InlineData(StandIns.Join + " --directory-ou", "Option '--directory-ou' needs a value.")]
         public void Job02_WrongCommandLinePrintsErrorAndUsage(string args, string error)
         {
             var run = standIns.Run(args);
@@ -56,7 +55,7 @@ namespace DomainJoin.Tests
         [Fact]
         public void Job03_JoinCreatesAccountAndAsksForRestart()
         {
-            var run = standIns.Run(Join + " --directory-ou OU=Web,DC=corp,DC=example,DC=com --dns-addresses 127.0.0.12");
+            var run = standIns.Run(StandIns.Join + " --directory-ou OU=Web,DC=corp,DC=example,DC=com --dns-addresses 127.0.0.12");
 
             Assert.Equal(0, run.ExitCode);
             Assert.Contains("status:PassedAndReboot", run.Output);
@@ -73,7 +72,7 @@ namespace DomainJoin.Tests
         [Fact]
         public void Job04_RenameSetsPendingNameOrFails()
         {
-            var run = standIns.Run(Join + " --set-hostname web01 --dns-addresses 127.0.0.12");
+            var run = standIns.Run(StandIns.Join + " --set-hostname web01 --dns-addresses 127.0.0.12");
 
             Assert.Equal(0, run.ExitCode);
             Assert.Contains("Domain join succeeded. computerName:web01", run.Output);
@@ -81,7 +80,7 @@ namespace DomainJoin.Tests
             Assert.Equal("web01", run.ComputerName);
             Assert.Contains(run.Server, l => l.Contains("computer=web01 ") && l.EndsWith("OK"));
 
-            var refused = standIns.Run(Join + " --set-hostname \"bad name\" --dns-addresses 127.0.0.12");
+            var refused = standIns.Run(StandIns.Join + " --set-hostname \"bad name\" --dns-addresses 127.0.0.12");
 
             Assert.Equal(1, refused.ExitCode);
             Assert.Contains("status:Failed", refused.Output);
@@ -92,7 +91,7 @@ namespace DomainJoin.Tests
         [Fact]
         public void Job05_AlreadyJoinedCreatesNothing()
         {
-            var run = standIns.Run(Join, domain: StandIns.DirectoryName);
+            var run = standIns.Run(StandIns.Join, domain: StandIns.DirectoryName);
 
             Assert.Equal(0, run.ExitCode);
             Assert.Contains("status:Passed,", run.Output);
@@ -116,7 +115,7 @@ namespace DomainJoin.Tests
         [Fact]
         public void Job07_ProfileKeysSignTheCallAndStayOutOfTheLog()
         {
-            var run = standIns.Run(Join + " --dns-addresses 127.0.0.12");
+            var run = standIns.Run(StandIns.Join + " --dns-addresses 127.0.0.12");
 
             Assert.Equal(0, run.ExitCode);
             Assert.Contains(run.Server, l => l.Contains("accessKeyId=" + StandIns.KeyId + " "));
@@ -154,7 +153,7 @@ namespace DomainJoin.Tests
             try
             {
                 var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-                var run = standIns.Run(Join + " --dns-addresses 127.0.0.12 --proxy-address http://127.0.0.1:" + port, exe: exe);
+                var run = standIns.Run(StandIns.Join + " --dns-addresses 127.0.0.12 --proxy-address http://127.0.0.1:" + port, exe: exe);
 
                 Assert.Contains("status:PassedAndReboot", run.Output);
                 Assert.Equal("POST http://directory.test:" + standIns.Port + "/ HTTP/1.1", requestLine);
@@ -168,7 +167,7 @@ namespace DomainJoin.Tests
         [Fact]
         public void Job09_PluginLogsIntoLogDir()
         {
-            var run = standIns.Run(Join, domain: StandIns.DirectoryName);
+            var run = standIns.Run(StandIns.Join, domain: StandIns.DirectoryName);
 
             Assert.True(File.Exists(Path.Combine(run.LogDir, "DomainJoin.log")));
             Assert.Contains("Domain join plugin got called with arguments", run.Log);
@@ -206,7 +205,7 @@ namespace DomainJoin.Tests
             Assert.Equal(7, Directory.GetFiles(Path.GetDirectoryName(exe)).Length);
 
             Assert.Contains("--directory-name", standIns.Run("--help", exe: exe).Output);
-            var run = standIns.Run(Join + " --dns-addresses 127.0.0.12", exe: exe);
+            var run = standIns.Run(StandIns.Join + " --dns-addresses 127.0.0.12", exe: exe);
             Assert.Contains("status:PassedAndReboot", run.Output);
         }
     }

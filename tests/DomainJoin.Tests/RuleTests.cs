@@ -8,7 +8,6 @@ namespace DomainJoin.Tests
     [Collection("stand-ins")]
     public class RuleTests
     {
-        private const string Join = "--directory-id " + StandIns.DirectoryId + " --directory-name " + StandIns.DirectoryName;
         private readonly StandIns standIns;
 
         public RuleTests(StandIns standIns)
@@ -20,7 +19,7 @@ namespace DomainJoin.Tests
         public void AdapterLoop_EachAdapterWhoseJoinFailsIsRestored()
         {
             // 127.0.0.13 resolves the directory but has no SRV record of a domain controller
-            var run = standIns.Run(Join + " --dns-addresses 127.0.0.13", adapters: 2);
+            var run = standIns.Run(StandIns.Join + " --dns-addresses 127.0.0.13", adapters: 2);
 
             Assert.Equal(1, run.ExitCode);
             Assert.Contains("status:Failed", run.Output);
@@ -34,7 +33,7 @@ namespace DomainJoin.Tests
         public void Resolution_ByDefaultSkipsTheGivenAddresses()
         {
             // the machine's DNS (resolv.conf) and the adapter's both answer for the directory
-            var run = standIns.Run(Join + " --dns-addresses 127.0.0.1", resolv: "resolv-dc", dhcp: "127.0.0.12");
+            var run = standIns.Run(StandIns.Join + " --dns-addresses 127.0.0.1", resolv: "resolv-dc", dhcp: "127.0.0.12");
 
             Assert.Equal(0, run.ExitCode);
             Assert.Contains("resolved with default nic settings", run.Log);
@@ -44,7 +43,7 @@ namespace DomainJoin.Tests
         [Fact]
         public void Resolution_NeitherFailsBeforeTheAccountIsCreated()
         {
-            var run = standIns.Run(Join + " --dns-addresses 127.0.0.1");
+            var run = standIns.Run(StandIns.Join + " --dns-addresses 127.0.0.1");
 
             Assert.Equal(1, run.ExitCode);
             Assert.Contains("status:Failed", run.Output);
@@ -65,8 +64,8 @@ namespace DomainJoin.Tests
         [Fact]
         public void Parser_ListsAndDefaults()
         {
-            var lists = Configuration(standIns.Run(Join + " --dns-addresses 127.0.0.12 127.0.0.13", domain: StandIns.DirectoryName));
-            var defaults = Configuration(standIns.Run(Join, domain: StandIns.DirectoryName));
+            var lists = Configuration(standIns.Run(StandIns.Join + " --dns-addresses 127.0.0.12 127.0.0.13", domain: StandIns.DirectoryName));
+            var defaults = Configuration(standIns.Run(StandIns.Join, domain: StandIns.DirectoryName));
 
             Assert.Equal(new[] { "127.0.0.12", "127.0.0.13" }, lists["dnsIpAddresses"].Values<string>());
             Assert.Equal(JTokenType.Null, defaults["dnsIpAddresses"].Type);

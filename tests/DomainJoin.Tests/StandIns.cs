@@ -26,6 +26,7 @@ namespace DomainJoin.Tests
     {
         public const string DirectoryId = "d-1234567890";
         public const string DirectoryName = "corp.example.com";
+        public const string Join = "--directory-id " + DirectoryId + " --directory-name " + DirectoryName;
         public const string KeyId = "AKIADOMAINJOINTESTS1";
         public const string SecretKey = "tests/secret/key/that/is/not/a/real/one";
         public const string ComputerNameKey = @"SYSTEM\CurrentControlSet\Control\ComputerName\ComputerName";
