@@ -111,6 +111,32 @@ namespace DomainJoin.Tests
                 Assert.True(helper.RolledBack);
             }
         }
+
+        [Fact]
+        public void ApplyWithoutConfigurationFails()
+        {
+            using (var plugin = new Ec2SDomainJoin())
+            {
+                var result = plugin.Apply(InProcess.Context(), new PluginArgs { PluginConfiguration = "" });
+
+                Assert.Equal(ResultStatus.Failed, result.Status);
+            }
+        }
+
+        [Fact]
+        public void SecondApplyOnTheJoinedMachineChangesNothing()
+        {
+            var helper = new HelperDouble();
+            var client = new DirectoryServiceDouble(HttpStatusCode.OK);
+            using (var plugin = new Ec2SDomainJoin(helper, new DomainJoinMemento(), client, null))
+            {
+                Assert.Equal(ResultStatus.PassedAndReboot, plugin.Apply(InProcess.Context(), InProcess.Args(StandIns.DirectoryId)).Status);
+                helper.Domain = StandIns.DirectoryName;
+
+                Assert.Equal(ResultStatus.Passed, plugin.Apply(InProcess.Context(), InProcess.Args(StandIns.DirectoryId)).Status);
+                Assert.Equal(1, client.Calls);
+            }
+        }
     }
 
     /// <summary>The machine for plug-in tests: no P/Invoke, a join that works, a hook in EvaluateNetworkEnvironment.</summary>
@@ -119,6 +145,7 @@ namespace DomainJoin.Tests
         public readonly ManualResetEvent Entered = new ManualResetEvent(false);
         public Action Evaluating = () => { };
         public bool RolledBack;
+        public string Domain = "(none)";
 
         public bool DnsResolve(string hostName) => true;
         public bool DnsResolve(string hostName, IEnumerable<string> dnsIpAddresses) => true;
@@ -127,7 +154,7 @@ namespace DomainJoin.Tests
         public void EvaluateNetworkEnvironment(DomainJoinDto domainJoinDto, IDomainJoinMemento memento) => Evaluating();
         public string GeneratePassword() => "Passw0rd!Passw0rd!";
         public string GetCurrentComputerName() => "HOST";
-        public string GetCurrentDomainName() => "(none)";
+        public string GetCurrentDomainName() => Domain;
         public IDictionary<string, NetworkAdapterConfigurationDto> GetNetworkAdapters() => new Dictionary<string, NetworkAdapterConfigurationDto>();
         public bool ObtainDnsServerAddressAutomatically(string adapterGuid) => true;
         public void RollBackIfNecessary(IDomainJoinMemento domainJoinMemento) => RolledBack = true;

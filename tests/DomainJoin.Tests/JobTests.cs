@@ -66,7 +66,7 @@ namespace DomainJoin.Tests
             // default join refused (DHCP DNS answers nothing), then the adapter joined with the given DNS and kept it
             Assert.Contains("Domain join didn't succeed with default nic settings", run.Log);
             Assert.Equal("127.0.0.12", run.NameServer);
-            Assert.NotNull(StandIns.Value(run.Store, @"SYSTEM\CurrentControlSet\Services\Tcpip\Parameters", "SearchList"));
+            Assert.Equal(StandIns.DirectoryName, StandIns.Value(run.Store, @"SYSTEM\CurrentControlSet\Services\Tcpip\Parameters", "SearchList"));
         }
 
         [Fact]

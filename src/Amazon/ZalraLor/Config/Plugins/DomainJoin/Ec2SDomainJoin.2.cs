@@ -104,6 +104,8 @@ namespace Amazon.ZalraLor.Config.Plugins.DomainJoin
             domainJoinMemento.DomainName = currentDomainName;
             domainJoinMemento.NetworkAdapters = networkAdapters;
             domainJoinMemento.ComputerName = currentComputerName;
+            isComputerNameChanging = false;
+            isDomainChanging = false;
            
             //do computer name and domain check
             var desiredComputerName = domainJoinDto.DesiredComputerName;
@@ -195,9 +197,8 @@ namespace Amazon.ZalraLor.Config.Plugins.DomainJoin
             //we don't want to rollback if we have come this far
             domainJoinMemento.RequireDnsIpAddressesRollback = false;
 
-            // Writes the existing suffix list back unchanged via WMI; if it cannot be read, an
-            // empty list is written.
-            SetDNSSuffixes();
+            // Writes the existing suffix list back via WMI with the joined domain added.
+            SetDNSSuffixes(desiredDirectoryName);
          
             applyResult.Status = ResultStatus.SUCCESS_AND_REBOOT;
             applyResult.ResultStandardOut = String.Format(
@@ -206,11 +207,11 @@ namespace Amazon.ZalraLor.Config.Plugins.DomainJoin
             context.Log.Ec2Console(LoggingLevel.Info, "The instance will reboot shortly for domain join to take effect.");
         }
 
-        private void SetDNSSuffixes()
+        private void SetDNSSuffixes(string joinedDomainName)
         {
             // A static WMI method invoked on the class, so the search order applies to the machine
             // rather than a single adapter.
-            ManagementClass nac = new ManagementClass("Win32_NetworkAdapterConfiguration");
+            using ManagementClass nac = new ManagementClass("Win32_NetworkAdapterConfiguration");
 
             LinkedList<string> newSuffixList = new LinkedList<string>();
             string[] previousSuffixes = new string[0];
@@ -222,6 +223,10 @@ namespace Amazon.ZalraLor.Config.Plugins.DomainJoin
                 {
                     newSuffixList.AddLast(suffix);
                 }
+            }
+            if (!newSuffixList.Contains(joinedDomainName, StringComparer.OrdinalIgnoreCase))
+            {
+                newSuffixList.AddLast(joinedDomainName);
             }
             log.Info("Setting new suffix list...");
             nac.InvokeMethod("SetDNSSuffixSearchOrder", new object[] { ListToArray(newSuffixList) });

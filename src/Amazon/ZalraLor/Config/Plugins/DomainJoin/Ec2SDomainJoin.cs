@@ -160,12 +160,10 @@ namespace Amazon.ZalraLor.Config.Plugins.DomainJoin
             {
                 Guard.AgainstNull(applyContext, "applyContext");
                 Guard.AgainstNull(applyContext.Log, "applyContext", "Log under context cannot be null");
-                Guard.AgainstNull(pluginArgs, "pluginArgs");
-                Guard.AgainstEmptyOrWhiteSpace(pluginArgs.PluginConfiguration, "pluginArgs.PluginConfiguration");
 
                 // The log must be assigned before ResolveDependencies, which passes it to the
-                // defaults, so that a configuration that fails validation below reaches the catch
-                // with the log, the helper and the stop policy in place.
+                // defaults, so that a configuration that is missing or fails validation below
+                // reaches the catch with the log, the helper and the stop policy in place.
                 context = applyContext;
                 log = context.Log;
                 ResolveDependencies();
@@ -173,6 +171,10 @@ namespace Amazon.ZalraLor.Config.Plugins.DomainJoin
                 // so a pending RequestStop is released however Apply ends.
                 // Clears any stop state from a previous run before work starts.
                 stopPolicy.Reset();
+                isComputerNameChanging = false;
+                isDomainChanging = false;
+                Guard.AgainstNull(pluginArgs, "pluginArgs");
+                Guard.AgainstEmptyOrWhiteSpace(pluginArgs.PluginConfiguration, "pluginArgs.PluginConfiguration");
 
                 // Recorded before parsing so that failure messages can include the computer name.
                 currentlySetComputerName = domainJoinHelper.GetCurrentComputerName();
@@ -365,7 +367,7 @@ namespace Amazon.ZalraLor.Config.Plugins.DomainJoin
                 // After a successful join, the DNS address changes are kept rather than rolled
                 // back.
                 domainJoinMemento.RequireDnsIpAddressesRollback = false;
-                SetDNSSuffixes();
+                SetDNSSuffixes(desiredDomainName);
                 // A reboot is required for the join and the rename to take effect.
                 applyResult.Status = ResultStatus.PassedAndReboot;
                 applyResult.ResultStandardOut +=
@@ -378,11 +380,12 @@ namespace Amazon.ZalraLor.Config.Plugins.DomainJoin
 
         /// <summary>
         /// SetDNSSuffixSearchOrder is invoked on the class rather than on an instance, so it
-        /// applies machine-wide. An empty list is passed when Util returns no suffixes.
+        /// applies machine-wide. The joined domain is added after the existing suffixes unless
+        /// they hold it already.
         /// </summary>
-        private void SetDNSSuffixes()
+        private void SetDNSSuffixes(string joinedDomainName)
         {
-            ManagementClass objMC = new ManagementClass("Win32_NetworkAdapterConfiguration");
+            using ManagementClass objMC = new ManagementClass("Win32_NetworkAdapterConfiguration");
             var suffixList = new LinkedList<string>();
 
             string[] domainList;
@@ -391,6 +394,8 @@ namespace Amazon.ZalraLor.Config.Plugins.DomainJoin
                 foreach (var domain in domainList)
                     suffixList.AddLast(domain);
             }
+            if (!suffixList.Contains(joinedDomainName, StringComparer.OrdinalIgnoreCase))
+                suffixList.AddLast(joinedDomainName);
 
             log.Info("Setting new suffix list...");
             objMC.InvokeMethod("SetDNSSuffixSearchOrder", new object[] { ListToArray(suffixList) });
