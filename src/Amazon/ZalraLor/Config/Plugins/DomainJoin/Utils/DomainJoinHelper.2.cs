@@ -72,7 +72,7 @@ namespace Amazon.ZalraLor.Config.Plugins.DomainJoin.Utils
 
             NetsetupJoinWithNewName = 0x00000400, // Rename the machine as part of the join.
             NetsetupJoinReadonly = 0x00000800, // Perform a read-only computer account reuse join.
-            NetsetupDeferSpnSet = 0x10000000,//Defer SPN Set
+            NetsetupDeferSpnSet = 0x100,//Defer SPN Set
         }
 
         [Flags]
@@ -170,11 +170,10 @@ namespace Amazon.ZalraLor.Config.Plugins.DomainJoin.Utils
                                                 objdns["DNSServerSearchOrder"] = adapter.DnsIpAddress.ToArray();
                                             }
 
-                                            // The WMI return value is not checked. Only an
-                                            // exception from InvokeMethod counts as a failure
-                                            // here.
-                                            objMO.InvokeMethod("SetDNSServerSearchOrder", objdns, null);
-                                            isAdapterFound = true;
+                                            // WMI's return values 0 and 1 (reboot required) mean
+                                            // success; any other leaves the adapter not found.
+                                            var outParameters = objMO.InvokeMethod("SetDNSServerSearchOrder", objdns, null);
+                                            isAdapterFound = (uint)outParameters["ReturnValue"] <= 1;
                                             break;
                                         }
                                     }

@@ -196,11 +196,11 @@ namespace Amazon.ZalraLor.Config.Plugins.DomainJoin.Utils
                                                 newDnS["DNSServerSearchOrder"] = adapter.DnsIpAddress.ToArray();
                                             }
 
-                                            // The WMI return value is not checked. Only an
-                                            // exception from InvokeMethod counts as a failure
-                                            // here.
-                                            item.InvokeMethod("SetDNSServerSearchOrder", newDnS, null);
-                                            modified = true;
+                                            // WMI's return values 0 and 1 (reboot required) mean
+                                            // success; any other leaves modified false, which ends
+                                            // in the InvalidDataException below.
+                                            var outParameters = item.InvokeMethod("SetDNSServerSearchOrder", newDnS, null);
+                                            modified = (uint)outParameters["ReturnValue"] <= 1;
                                             // Only the first matching adapter is changed.
                                             break;
                                         }
@@ -664,7 +664,7 @@ namespace Amazon.ZalraLor.Config.Plugins.DomainJoin.Utils
             NetsetupMachinePwdPassed = 0x80,
             NetsetupJoinWithNewName = 0x400,
             NetsetupJoinReadonly = 0x800,
-            NetsetupDeferSpnSet = 0x10000000
+            NetsetupDeferSpnSet = 0x100
         }
 
         [DllImport("kernel32.dll", EntryPoint = "LoadLibraryEx", SetLastError = true, CharSet = CharSet.Auto)]
@@ -742,7 +742,7 @@ namespace Amazon.ZalraLor.Config.Plugins.DomainJoin.Utils
                 //
                 // lpAccount is null because NetsetupMachinePwdPassed with NetsetupJoinUnsecure
                 // makes the password the machine account's own password. The combined flags are
-                // 0x1|0x4|0x20|0x40|0x80|0x400|0x800|0x10000000 = 0x10000CE5.
+                // 0x1|0x4|0x20|0x40|0x80|0x100|0x400|0x800 = 0xDE5.
                 exitStatus = NetJoinDomain(localServerName, domainToJoin, accountOrganizationalUnit, null, password,
                     JoinOptions.NetsetupJoinDomain | JoinOptions.NetsetupAcctDelete |
                     JoinOptions.NetsetupDomainJoinIfJoined | JoinOptions.NetsetupJoinUnsecure |
