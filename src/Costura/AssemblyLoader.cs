@@ -185,9 +185,12 @@ namespace Costura
 
         public static Assembly ResolveAssembly(string assemblyName)
         {
-            if (nullCache.ContainsKey(assemblyName))
+            lock (nullCache)
             {
-                return null;
+                if (nullCache.ContainsKey(assemblyName))
+                {
+                    return null;
+                }
             }
             var name = new AssemblyName(assemblyName);
             var existing = ReadExistingAssembly(name);
@@ -200,7 +203,10 @@ namespace Costura
             {
                 // The miss is cached before the fallback load, so a re-entrant resolve of the same
                 // name returns null instead of recursing.
-                nullCache.Add(assemblyName, true);
+                lock (nullCache)
+                {
+                    nullCache[assemblyName] = true;
+                }
                 // Only names whose flags are exactly Retargetable fall back to a normal load by
                 // name.
                 if (name.Flags == AssemblyNameFlags.Retargetable)

@@ -202,7 +202,7 @@ namespace System.Management
     }
 
     /// <summary>Only "SELECT * FROM Class".</summary>
-    public class ManagementObjectSearcher
+    public class ManagementObjectSearcher : IDisposable
     {
         private readonly string query;
 
@@ -216,6 +216,8 @@ namespace System.Management
 
             return new ManagementObjectCollection(ManagementObject.Instances(m.Groups[1].Value));
         }
+
+        public void Dispose() { }
     }
 
     public class ManagementObjectCollection : IEnumerable, IDisposable

@@ -143,8 +143,8 @@ namespace Amazon.ZalraLor.Config.Plugins.DomainJoin.Impl
             try
             {
                 //adapter.DNSDomainSuffixSearchOrder always returns null, query the nic directly
-                var managementClass = new ManagementObjectSearcher("SELECT * FROM Win32_NetworkAdapter");
-                ManagementObjectCollection items = managementClass.Get();
+                using var managementClass = new ManagementObjectSearcher("SELECT * FROM Win32_NetworkAdapter");
+                using ManagementObjectCollection items = managementClass.Get();
 
                 var zoneList = new List<String>(2);
 
@@ -214,7 +214,7 @@ namespace Amazon.ZalraLor.Config.Plugins.DomainJoin.Impl
                     {
                         // Win32_NetworkAdapterConfiguration shares the Index key with
                         // Win32_NetworkAdapter, so this binds to the same adapter's settings.
-                        var nicConfiguration = new ManagementObject("Win32_NetworkAdapterConfiguration.Index=" +
+                        using var nicConfiguration = new ManagementObject("Win32_NetworkAdapterConfiguration.Index=" +
                                                                     o["Index"]);
                         nicConfiguration.Get();
                         var dnsDomain = (string)nicConfiguration["DNSDomain"];
@@ -402,12 +402,12 @@ namespace Amazon.ZalraLor.Config.Plugins.DomainJoin.Impl
         /// </summary>
         public static void RemoveRegistrySubKey(string rootKeyName, KeyValuePair<string, string> eqCondition, KeyValuePair<string, string> neqCondition)
         {
-            RegistryKey interfacesRoot = Registry.LocalMachine.OpenSubKey(rootKeyName, true);
+            using RegistryKey interfacesRoot = Registry.LocalMachine.OpenSubKey(rootKeyName, true);
             if (interfacesRoot != null)
             {
                 foreach (string subKeyName in interfacesRoot.GetSubKeyNames())
                 {
-                    RegistryKey foo = interfacesRoot.OpenSubKey(subKeyName, true);
+                    using RegistryKey foo = interfacesRoot.OpenSubKey(subKeyName, true);
 
                     if (foo != null
                         && foo.GetValue(eqCondition.Key) != null
