@@ -40,11 +40,11 @@ namespace Amazon.ZalraLor.Config.Plugins.DomainJoin
         /// Lets tests inject collaborators; any left null are created lazily in ResolveDependencies
         /// once the logger and configuration are known.
         /// </summary>
-        public Ec2SDomainJoin(IDomainJoinHelper domainJoinHelper, IDomainJoinMemento domainJoinMemento, IAmazonDirectoryService amazonGalaxyServiceClient, IStopPolicy stopPolicy)
+        public Ec2SDomainJoin(IDomainJoinHelper domainJoinHelper, IDomainJoinMemento domainJoinMemento, IAmazonDirectoryService amazonDirectoryServiceClient, IStopPolicy stopPolicy)
         {
             this.domainJoinMemento = domainJoinMemento;
             this.domainJoinHelper = domainJoinHelper;
-            this.amazonGalaxyServiceClient = amazonGalaxyServiceClient;
+            this.amazonDirectoryServiceClient = amazonDirectoryServiceClient;
             this.stopPolicy = stopPolicy;
         }
 
@@ -77,7 +77,7 @@ namespace Amazon.ZalraLor.Config.Plugins.DomainJoin
             if (disposing)
             {
                 stopPolicy?.Dispose();
-                amazonGalaxyServiceClient?.Dispose();
+                amazonDirectoryServiceClient?.Dispose();
             }
         }
 
@@ -266,7 +266,7 @@ namespace Amazon.ZalraLor.Config.Plugins.DomainJoin
             // still classifies it and rolls back.
             try
             {
-                response = amazonGalaxyServiceClient.CreateComputer(request);
+                response = amazonDirectoryServiceClient.CreateComputer(request);
             }
             catch (Exception e)
             {

@@ -34,7 +34,7 @@ namespace Amazon.ZalraLor.Config.Plugins.DomainJoin
         private IStopPolicy stopPolicy;
         private bool isDomainChanging;
         private bool isComputerNameChanging;
-        private IAmazonDirectoryService amazonGalaxyServiceClient;
+        private IAmazonDirectoryService amazonDirectoryServiceClient;
         /// <summary>
         /// Starts as the process machine name so that an early failure report still has a name;
         /// Apply overwrites it before the join, and ExecuteDomainJoin refreshes it after any
@@ -54,12 +54,12 @@ namespace Amazon.ZalraLor.Config.Plugins.DomainJoin
         /// Injected dependencies are kept. Only the ones left null are built in
         /// ResolveDependencies.
         /// </summary>
-        public Ec2SDomainJoin(IDomainJoinHelper domainJoinHelper, IDomainJoinMemento domainJoinMemento, IAmazonDirectoryService amazonGalaxyServiceClient, IStopPolicy stopPolicy)
+        public Ec2SDomainJoin(IDomainJoinHelper domainJoinHelper, IDomainJoinMemento domainJoinMemento, IAmazonDirectoryService amazonDirectoryServiceClient, IStopPolicy stopPolicy)
         {
             currentlySetComputerName = Environment.MachineName;
             this.domainJoinMemento = domainJoinMemento;
             this.domainJoinHelper = domainJoinHelper;
-            this.amazonGalaxyServiceClient = amazonGalaxyServiceClient;
+            this.amazonDirectoryServiceClient = amazonDirectoryServiceClient;
             this.stopPolicy = stopPolicy;
         }
 
@@ -98,9 +98,9 @@ namespace Amazon.ZalraLor.Config.Plugins.DomainJoin
         [SuppressMessage("Microsoft.Reliability", "CA2000:Dispose objects before losing scope")]
         private void ResolveDependencies(DomainJoinDto domainJoinDto)
         {
-            if (amazonGalaxyServiceClient == null)
+            if (amazonDirectoryServiceClient == null)
             {
-                log.Debug("creating IAmazonGalaxyService Client");
+                log.Debug("creating IAmazonDirectoryService Client");
                 // The region comes from instanceRegion; if it is unset or unknown, GetBySystemName
                 // does not give a usable endpoint unless DirectoryServiceUrl overrides it below.
                 var clientConfig = new AmazonDirectoryServiceConfig()
@@ -119,18 +119,18 @@ namespace Amazon.ZalraLor.Config.Plugins.DomainJoin
                 {
                     if(!string.IsNullOrEmpty(domainJoinDto.awsSessionToken))
                     {
-                        amazonGalaxyServiceClient = new AmazonDirectoryServiceClient(
+                        amazonDirectoryServiceClient = new AmazonDirectoryServiceClient(
                             domainJoinDto.awsAccessKeyId, domainJoinDto.awsSecretKeyId, domainJoinDto.awsSessionToken, clientConfig);
                     }
                     else
                     {
-                        amazonGalaxyServiceClient = new AmazonDirectoryServiceClient(
+                        amazonDirectoryServiceClient = new AmazonDirectoryServiceClient(
                             domainJoinDto.awsAccessKeyId, domainJoinDto.awsSecretKeyId, clientConfig);
                      }
                 }
                 else
                 {
-                    amazonGalaxyServiceClient = new AmazonDirectoryServiceClient(clientConfig);
+                    amazonDirectoryServiceClient = new AmazonDirectoryServiceClient(clientConfig);
                 }
             }
         }
@@ -269,7 +269,7 @@ namespace Amazon.ZalraLor.Config.Plugins.DomainJoin
             if (disposing)
             {
                 if (stopPolicy != null) stopPolicy.Dispose();
-                if (amazonGalaxyServiceClient != null) amazonGalaxyServiceClient.Dispose();
+                if (amazonDirectoryServiceClient != null) amazonDirectoryServiceClient.Dispose();
             }
         }
 
@@ -438,7 +438,7 @@ namespace Amazon.ZalraLor.Config.Plugins.DomainJoin
             CreateComputerResponse createComputerResponse;
             try
             {
-                createComputerResponse = amazonGalaxyServiceClient.CreateComputer(createComputerRequest);
+                createComputerResponse = amazonDirectoryServiceClient.CreateComputer(createComputerRequest);
             }
             catch (Exception ex)
             {
