@@ -217,12 +217,12 @@ namespace Costura
             return assembly;
         }
 
-        static ResolveEventHandler ae;
+        static ResolveEventHandler resolveEventHandler;
         public static void Attach()
         {
             var currentDomain = AppDomain.CurrentDomain;
             // The handler delegate is created once and kept in a static field.
-            currentDomain.AssemblyResolve += (ae ?? (ae = delegate (object s, ResolveEventArgs e)
+            currentDomain.AssemblyResolve += (resolveEventHandler ?? (resolveEventHandler = delegate (object s, ResolveEventArgs e)
             {
                 return ResolveAssembly(e.Name);
             }));

@@ -43,17 +43,17 @@ namespace Amazon.ZalraLor.Config.Plugins.DomainJoin.Impl
                 public string MountPoint { get; set; }
                 public string Blockdevice { get; set; }
 
-                public DriveMappings(int v1, bool v2, string v3, string v4)
+                public DriveMappings(int diskIndex, bool isEphemeral, string mountPoint, string blockdevice)
                 {
-                    this.DiskIndex = v1;
-                    this.IsEphemeral = v2;
-                    this.MountPoint = v3;
-                    this.Blockdevice = v4;
+                    this.DiskIndex = diskIndex;
+                    this.IsEphemeral = isEphemeral;
+                    this.MountPoint = mountPoint;
+                    this.Blockdevice = blockdevice;
                 }
 
-                public DriveMappings(int v1)
+                public DriveMappings(int diskIndex)
                 {
-                    this.DiskIndex = v1;
+                    this.DiskIndex = diskIndex;
                 }
 
                 public override string ToString()
@@ -143,8 +143,8 @@ namespace Amazon.ZalraLor.Config.Plugins.DomainJoin.Impl
             try
             {
                 //adapter.DNSDomainSuffixSearchOrder always returns null, query the nic directly
-                using var managementClass = new ManagementObjectSearcher("SELECT * FROM Win32_NetworkAdapter");
-                using ManagementObjectCollection items = managementClass.Get();
+                using var searcher = new ManagementObjectSearcher("SELECT * FROM Win32_NetworkAdapter");
+                using ManagementObjectCollection items = searcher.Get();
 
                 var zoneList = new List<String>(2);
 
@@ -407,13 +407,13 @@ namespace Amazon.ZalraLor.Config.Plugins.DomainJoin.Impl
             {
                 foreach (string subKeyName in interfacesRoot.GetSubKeyNames())
                 {
-                    using RegistryKey foo = interfacesRoot.OpenSubKey(subKeyName, true);
+                    using RegistryKey subKey = interfacesRoot.OpenSubKey(subKeyName, true);
 
-                    if (foo != null
-                        && foo.GetValue(eqCondition.Key) != null
-                        && foo.GetValue(eqCondition.Key).ToString().Equals(eqCondition.Value, StringComparison.OrdinalIgnoreCase)
-                        && foo.GetValue(neqCondition.Key) != null
-                        && !foo.GetValue(neqCondition.Key).ToString().Equals(neqCondition.Value, StringComparison.OrdinalIgnoreCase)
+                    if (subKey != null
+                        && subKey.GetValue(eqCondition.Key) != null
+                        && subKey.GetValue(eqCondition.Key).ToString().Equals(eqCondition.Value, StringComparison.OrdinalIgnoreCase)
+                        && subKey.GetValue(neqCondition.Key) != null
+                        && !subKey.GetValue(neqCondition.Key).ToString().Equals(neqCondition.Value, StringComparison.OrdinalIgnoreCase)
                     )
                     {
                         interfacesRoot.DeleteSubKeyTree(subKeyName);

@@ -155,13 +155,13 @@ namespace Amazon.ZalraLor.Config.Plugins.DomainJoin.Utils
 
                                 if (string.Equals(networkAdapterGuid, (string)item["SettingID"], StringComparison.OrdinalIgnoreCase))
                                 {
-                                    using (var newDnS =
+                                    using (var searchOrderParameters =
                                         item.GetMethodParameters("SetDNSServerSearchOrder"))
                                     {
                                         // If the method parameters come back null, the adapter is
                                         // not counted as found, and the call ends in the
                                         // InvalidDataException below.
-                                        if (newDnS != null)
+                                        if (searchOrderParameters != null)
                                         {
                                             // Supplied servers win; an empty list counts as none.
                                             // Without them the adapter is put back to its captured
@@ -172,7 +172,7 @@ namespace Amazon.ZalraLor.Config.Plugins.DomainJoin.Utils
                                                     "Setting adapter = {0} with provided Dns Address = {1}", 
                                                     adapter.Caption,
                                                     string.Join(",", dnsServers.ToArray()));
-                                                newDnS["DNSServerSearchOrder"] = dnsServers.ToArray();
+                                                searchOrderParameters["DNSServerSearchOrder"] = dnsServers.ToArray();
                                             }
                                             else if (adapter.ObtainDnsServerAddressAutomatically)
                                             {
@@ -183,7 +183,7 @@ namespace Amazon.ZalraLor.Config.Plugins.DomainJoin.Utils
                                                 // servers from DHCP again.
                                                 // A null search order tells WMI to go back to
                                                 // getting DNS servers through DHCP.
-                                                newDnS["DNSServerSearchOrder"] = null;
+                                                searchOrderParameters["DNSServerSearchOrder"] = null;
                                             }
                                             else
                                             {
@@ -193,13 +193,13 @@ namespace Amazon.ZalraLor.Config.Plugins.DomainJoin.Utils
                                                     string.Join(",", adapter.DnsIpAddress.ToArray()));
                                                 // Writes back the static list captured by
                                                 // GetNetworkAdapters.
-                                                newDnS["DNSServerSearchOrder"] = adapter.DnsIpAddress.ToArray();
+                                                searchOrderParameters["DNSServerSearchOrder"] = adapter.DnsIpAddress.ToArray();
                                             }
 
                                             // WMI's return values 0 and 1 (reboot required) mean
                                             // success; any other leaves modified false, which ends
                                             // in the InvalidDataException below.
-                                            var outParameters = item.InvokeMethod("SetDNSServerSearchOrder", newDnS, null);
+                                            var outParameters = item.InvokeMethod("SetDNSServerSearchOrder", searchOrderParameters, null);
                                             modified = (uint)outParameters["ReturnValue"] <= 1;
                                             // Only the first matching adapter is changed.
                                             break;
@@ -268,7 +268,7 @@ namespace Amazon.ZalraLor.Config.Plugins.DomainJoin.Utils
                 desiredDirectoryOU = null;
             }
 
-            string computerthistime = desiredComputerName;
+            string computerNameDuringJoin = desiredComputerName;
 
             // Join with the current machine name when it differs from the desired name; the rename is pending reboot.
             log.InfoFormat("Environment.MachineName={0}, desiredComputerName = {1}", Environment.MachineName, desiredComputerName);
@@ -283,11 +283,11 @@ namespace Amazon.ZalraLor.Config.Plugins.DomainJoin.Utils
                 // Override Computer name during Domain join. We need to rename computer before joining the domain.
                 // Hence set it and then rename computer after joining domain
                 // Don't set the desiredComputerName in the machine.
-                computerthistime = Environment.MachineName;
+                computerNameDuringJoin = Environment.MachineName;
             }
 
             uint retval = this.DomainJoinWithMachineAccount(
-                computerthistime,
+                computerNameDuringJoin,
                 domainJoinDto.DesiredDirectoryName,
                 desiredDirectoryOU,
                 accountCreationPassword);
@@ -327,7 +327,7 @@ namespace Amazon.ZalraLor.Config.Plugins.DomainJoin.Utils
 
                     log.Info("Performing domain join");
                     retval = this.DomainJoinWithMachineAccount(
-                        computerthistime,
+                        computerNameDuringJoin,
                         domainJoinDto.DesiredDirectoryName,
                         desiredDirectoryOU,
                         accountCreationPassword);
@@ -823,7 +823,7 @@ namespace Amazon.ZalraLor.Config.Plugins.DomainJoin.Utils
             log.DebugFormat("Resolving the directory {0} with {1}", hostName, string.Join(",", dnsIpAddresses.ToArray()));
 
             // Servers are tried in order until one passes; an empty list returns false.
-            foreach (var dnsIpAddresse in dnsIpAddresses)
+            foreach (var dnsIpAddress in dnsIpAddresses)
             {
                 // If one of the dns address resolved hostname, then stop this process and domain join the instance.
                 if (status)
@@ -833,17 +833,17 @@ namespace Amazon.ZalraLor.Config.Plugins.DomainJoin.Utils
                 // Up to three lookups per server.
                 for (var i = 0; i < 3; i++)
                 {
-                    status = ResolveHostEntry(hostName, dnsIpAddresse);
+                    status = ResolveHostEntry(hostName, dnsIpAddress);
 
                     if (status)
                         break;
 
-                    status = ResolveHostEntry(hostName, dnsIpAddresse, TransportType.Tcp);
+                    status = ResolveHostEntry(hostName, dnsIpAddress, TransportType.Tcp);
 
 					if (status)
 						break;
 
-					log.DebugFormat("Didn't find dnsIpaddress {0} in returned list of dns ip addresses.", dnsIpAddresse);
+					log.DebugFormat("Didn't find dnsIpaddress {0} in returned list of dns ip addresses.", dnsIpAddress);
                 }
             }
             log.DebugFormat("Resolving the directory returned : {0}", status);
