@@ -373,8 +373,8 @@ namespace Amazon.ZalraLor.Config.Plugins.DomainJoin
                 applyResult.ResultStandardOut +=
                     string.Format("Domain join succeeded. computerName:{0} ,domain:{1}, ", currentlySetComputerName,
                                   desiredDomainName);
-                context.Log.Ec2Console(LoggingLevel.Info, string.Format("The instance successfully joined the domain. "));
-                context.Log.Ec2Console(LoggingLevel.Info, string.Format("The instance will reboot shortly for domain join to take effect."));
+                context.Log.Ec2Console(LoggingLevel.Info, "The instance successfully joined the domain. ");
+                context.Log.Ec2Console(LoggingLevel.Info, "The instance will reboot shortly for domain join to take effect.");
             }
         }
 

@@ -390,8 +390,7 @@ namespace Amazon.ZalraLor.Config.Plugins.DomainJoin.Utils
                                 string adapterGuid = (string)managementObject["SettingID"];
                                 // Auto DNS is decided from the registry NameServer value, not from
                                 // the WMI search order.
-                                bool isAutoDns = this.ObtainDnsServerAddressAutomatically(
-                                    (string)managementObject["SettingID"]);
+                                bool isAutoDns = this.ObtainDnsServerAddressAutomatically(adapterGuid);
                                 // WMI returns null when no static or DHCP servers are listed, and
                                 // that gives an empty list.
                                 object dnsObj = managementObject.Properties["DNSServerSearchOrder"].Value;
@@ -401,7 +400,6 @@ namespace Amazon.ZalraLor.Config.Plugins.DomainJoin.Utils
                                 // and the restore path can enumerate it.
                                 if (dnsObj != null)
                                 {
-                                    dnsServerAddresses = new List<string>();
                                     dnsServerAddresses.AddRange(((Array)dnsObj).Cast<object>().Select(o => o.ToString()));
                                 }
 
