@@ -169,7 +169,6 @@ namespace Amazon.ZalraLor.Config.Plugins.DomainJoin
                 ResolveDependencies();
                 // Clears any stop request from an earlier run; the finally block always calls Set
                 // so a pending RequestStop is released however Apply ends.
-                // Clears any stop state from a previous run before work starts.
                 stopPolicy.Reset();
                 isComputerNameChanging = false;
                 isDomainChanging = false;
@@ -201,16 +200,12 @@ namespace Amazon.ZalraLor.Config.Plugins.DomainJoin
                 string errorMessage;
                 // Cancellation comes from stopPolicy.ThrowIfCancellationRequested and is reported
                 // as CANCELLED rather than FAILED; both still roll back below.
-                // Cancellation arises from stopPolicy.ThrowIfCancellationRequested between the
-                // join steps.
                 if (ex is OperationCanceledException)
                 {
                     applyResult.Status = ResultStatus.Cancelled;
                     errorMessage = "Domain join cancelled";
                     // The console message is written only once a domain change was decided, so
                     // failures during early checks stay out of the console.
-                    // Console messages are written only after a domain change was decided, so a
-                    // run that changes nothing stays quiet there.
                     if (isDomainChanging)
                     {
                         context.Log.Ec2Console(LoggingLevel.Warn, "Domain join cancelled.");
@@ -242,8 +237,6 @@ namespace Amazon.ZalraLor.Config.Plugins.DomainJoin
                 log.Warn("Rolling back if necessary.");
                 // Runs after any failure or cancellation; the memento flags decide what the helper
                 // undoes, for example the rename when RequireComputerNameRollback is set.
-                // Runs for both failure and cancellation, using the memento filled in by
-                // ExecuteDomainJoin.
                 RollBackIfNecessary();
 
                 applyResult.ResultStandardOut = errorMessage;

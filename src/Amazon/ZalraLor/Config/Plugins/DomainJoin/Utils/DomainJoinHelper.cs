@@ -74,9 +74,6 @@ namespace Amazon.ZalraLor.Config.Plugins.DomainJoin.Utils
         public string GeneratePassword()
         {
             log.Info("Generating a random password");
-            // GeneratePassword(14, 4) gives 14 characters with at least 4 non-alphanumeric ones.
-            // The fixed suffix adds an upper-case letter, a digit, a lower-case letter and a
-            // symbol, so the result is 18 characters and always holds all four kinds.
             // Pad with extra text to ensure policy compliance. Should
             // not be necessary, but requirements seem a little squirrely around passwords.
             return Membership.GeneratePassword(14, 4) + "A1a!";
@@ -114,8 +111,6 @@ namespace Amazon.ZalraLor.Config.Plugins.DomainJoin.Utils
         {
             // The primary DNS suffix of this host; it can be empty when the machine is in no
             // domain.
-            // Returns the primary DNS suffix from IP global properties. This can be empty on a
-            // machine that is not in a domain.
             return IPGlobalProperties.GetIPGlobalProperties().DomainName;
         }
 
@@ -181,8 +176,6 @@ namespace Amazon.ZalraLor.Config.Plugins.DomainJoin.Utils
                                                     adapter.Caption);
                                                 // A null search order makes the adapter take its DNS
                                                 // servers from DHCP again.
-                                                // A null search order tells WMI to go back to
-                                                // getting DNS servers through DHCP.
                                                 searchOrderParameters["DNSServerSearchOrder"] = null;
                                             }
                                             else
@@ -262,7 +255,6 @@ namespace Amazon.ZalraLor.Config.Plugins.DomainJoin.Utils
             string desiredDirectoryOU = domainJoinDto.DesiredDirectoryOu;
             // An empty or whitespace OU becomes null, which lets NetJoinDomain place the account
             // in the domain's default computers container.
-            // A blank OU becomes null so that NetJoinDomain uses the domain's default container.
             if (desiredDirectoryOU.IsNullOrWhiteSpace())
             {
                 desiredDirectoryOU = null;
@@ -304,8 +296,6 @@ namespace Amazon.ZalraLor.Config.Plugins.DomainJoin.Utils
 
                 // Set false so RollBackIfNecessary will restore the adapter whose DNS is changed
                 // below.
-                // Marking the name as not auto-resolved lets RollBackIfNecessary restore the
-                // adapter that was changed last.
                 domainJoinMemento.DirectoryNameAutoResolved = false;
                 log.Debug("Evaluating network adapters one by one that can domain join the provided directoryName.");
 
@@ -315,8 +305,6 @@ namespace Amazon.ZalraLor.Config.Plugins.DomainJoin.Utils
                     log.Debug("Evaluating adapter : " + adapterKvp.Value.Caption);
                     // Recorded before the DNS change, so a rollback targets this adapter even if
                     // the change or the join throws.
-                    // This is recorded before the DNS change, so a throw partway through still
-                    // leaves an adapter that rollback can restore.
                     domainJoinMemento.AdapterToRollback = adapterKvp.Value;
                     domainJoinMemento.RequireDnsIpAddressesRollback = true;
 
@@ -346,8 +334,6 @@ namespace Amazon.ZalraLor.Config.Plugins.DomainJoin.Utils
                         retval,
                         adapterKvp.Value.Caption);
                     log.Debug("Reverting settings of adapter: {0} " + adapterKvp.Value.Caption);
-                    // A failed adapter is put back before the next one is tried, so at most one
-                    // adapter carries the supplied servers at a time.
                     // The adapter is put back so that only the successful adapter keeps the
                     // new DNS. AdapterToRollback still points to it afterwards.
                     this.SetDnsServerAdresses(adapterKvp.Value, null);
@@ -631,8 +617,6 @@ namespace Amazon.ZalraLor.Config.Plugins.DomainJoin.Utils
         private enum ComputerNameFormatEnum
         {
             /// <summary>
-            /// Values must follow the Windows COMPUTER_NAME_FORMAT order, since SetComputerNameEx
-            /// receives them as integers.
             /// The order matters: SetComputerNameEx reads this as the COMPUTER_NAME_FORMAT ordinal, so
             /// ComputerNamePhysicalDnsHostname must stay at 5.
             /// </summary>
@@ -712,9 +696,7 @@ namespace Amazon.ZalraLor.Config.Plugins.DomainJoin.Utils
 
 
             // The status starts as non-zero so that it reads as a failure if no call returns zero.
-            // Starts nonzero so a caller never sees success unless a call really returned zero.
             uint exitStatus = 1;
-            // Only statuses in this set get a pause before the next attempt.
             // Any nonzero result is retried, up to three calls in total. Only codes in this set
             // add a pause before the next call.
             var retryExitCodes = new HashSet<uint>
@@ -828,7 +810,6 @@ namespace Amazon.ZalraLor.Config.Plugins.DomainJoin.Utils
                     break;
 
                 // Try both TransportType Udp and Tcp, and retry three times for each type.
-                // Up to three lookups per server.
                 for (var i = 0; i < 3; i++)
                 {
                     status = ResolveHostEntry(hostName, dnsIpAddress);

@@ -8,8 +8,6 @@ namespace Amazon.ZalraLor.Config.Plugins.DomainJoin.Utils
     /// <summary>
     /// Machine-level operations the plugin uses for renaming, DNS checks, joining and rollback. The
     /// plugin accepts a substitute through its constructor.
-    /// Covers DNS checks, domain join, renaming and rollback so callers can substitute a test
-    /// double.
     /// </summary>
     public interface IDomainJoinHelper
     {
