@@ -1,6 +1,6 @@
 #!/bin/bash
-# Prepares a run of the program against the stand-ins (PLAN.md "How a run starts"): stands in for
-# the Windows host's state, the directory's DNS servers and the directory service.
+# Prepares a run of the program against the stand-ins: stands in for the Windows host's state, the
+# directory's DNS servers and the directory service.
 # From the repo root, after `dotnet build`:
 #   source stubs/run-env.sh          # start (again) and set this shell's environment
 #   stubs/run-env.sh stop            # stop what it started (or: source stubs/run-env.sh stop)

@@ -58,7 +58,7 @@ namespace DomainJoin.Tests
             // the key fields must be present (Required.AllowNull), as the command line's configuration has them
             return new PluginArgs
             {
-                PluginConfiguration = "{\"directoryId\":\"" + directoryId + "\",\"directoryName\":\"corp.example.com\"," +
+                PluginConfiguration = "{\"directoryId\":\"" + directoryId + "\",\"directoryName\":\"" + StandIns.DirectoryName + "\"," +
                     "\"awsAccessKeyId\":null,\"awsSecretKeyId\":null,\"awsSessionToken\":null}",
             };
         }

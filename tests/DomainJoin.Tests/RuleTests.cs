@@ -1,4 +1,4 @@
-// The rules and error paths that the jobs rest on, through the built program.
+// The rules and error paths that the program's tasks rest on, through the built program.
 using System.Linq;
 using Newtonsoft.Json.Linq;
 using Xunit;

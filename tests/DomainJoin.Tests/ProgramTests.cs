@@ -1,5 +1,5 @@
-// One test per job of PLAN.md, each running the built program as a user runs it (job 10 as a host
-// calls the plug-in).
+// One test per task of the program, each running the built program as a user runs it (the stop
+// request as a host calls the plug-in).
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
@@ -13,17 +13,17 @@ using Xunit;
 namespace DomainJoin.Tests
 {
     [Collection("stand-ins")]
-    public class JobTests
+    public class ProgramTests
     {
         private readonly StandIns standIns;
 
-        public JobTests(StandIns standIns)
+        public ProgramTests(StandIns standIns)
         {
             this.standIns = standIns;
         }
 
         [Fact]
-        public void Job01_HelpPrintsEveryOption()
+        public void HelpPrintsEveryOption()
         {
             var run = standIns.Run("--help");
 
@@ -40,7 +40,7 @@ namespace DomainJoin.Tests
         [Theory]
         [InlineData("--bogus x " + StandIns.Join, "Option '--bogus' is not recognised.")]
         [InlineData(StandIns.Join + " --directory-ou", "Option '--directory-ou' needs a value.")]
-        public void Job02_WrongCommandLinePrintsErrorAndUsage(string args, string error)
+        public void WrongCommandLinePrintsErrorAndUsage(string args, string error)
         {
             var run = standIns.Run(args);
 
@@ -53,14 +53,14 @@ namespace DomainJoin.Tests
         }
 
         [Fact]
-        public void Job03_JoinCreatesAccountAndAsksForRestart()
+        public void JoinCreatesAccountAndAsksForRestart()
         {
             var run = standIns.Run(StandIns.Join + " --directory-ou OU=Web,DC=corp,DC=example,DC=com --dns-addresses 127.0.0.12");
 
             Assert.Equal(0, run.ExitCode);
             Assert.Contains("status:PassedAndReboot", run.Output);
             Assert.Contains("restart requested", run.Output);
-            Assert.Contains(run.Server, l => l.StartsWith("CreateComputer directory=d-1234567890 computer=" + run.OriginalName +
+            Assert.Contains(run.Server, l => l.StartsWith("CreateComputer directory=" + StandIns.DirectoryId + " computer=" + run.OriginalName +
                 " ou=OU=Web,DC=corp,DC=example,DC=com") && l.EndsWith("result=200 OK"));
             Assert.Contains("resolved with provided dns address", run.Log);
             // default join refused (DHCP DNS answers nothing), then the adapter joined with the given DNS and kept it
@@ -70,7 +70,7 @@ namespace DomainJoin.Tests
         }
 
         [Fact]
-        public void Job04_RenameSetsPendingNameOrFails()
+        public void RenameSetsPendingNameOrFails()
         {
             var run = standIns.Run(StandIns.Join + " --set-hostname web01 --dns-addresses 127.0.0.12");
 
@@ -89,7 +89,7 @@ namespace DomainJoin.Tests
         }
 
         [Fact]
-        public void Job05_AlreadyJoinedCreatesNothing()
+        public void AlreadyJoinedCreatesNothing()
         {
             var run = standIns.Run(StandIns.Join, domain: StandIns.DirectoryName);
 
@@ -100,9 +100,9 @@ namespace DomainJoin.Tests
         }
 
         [Fact]
-        public void Job06_FailureRollsBack()
+        public void FailureRollsBack()
         {
-            var run = standIns.Run("--directory-id d-0000000000 --directory-name corp.example.com --set-hostname web02 --dns-addresses 127.0.0.12");
+            var run = standIns.Run("--directory-id d-0000000000 --directory-name " + StandIns.DirectoryName + " --set-hostname web02 --dns-addresses 127.0.0.12");
 
             Assert.Equal(1, run.ExitCode);
             Assert.Contains("status:Failed", run.Output);
@@ -113,7 +113,7 @@ namespace DomainJoin.Tests
         }
 
         [Fact]
-        public void Job07_ProfileKeysSignTheCallAndStayOutOfTheLog()
+        public void ProfileKeysSignTheCallAndStayOutOfTheLog()
         {
             var run = standIns.Run(StandIns.Join + " --dns-addresses 127.0.0.12");
 
@@ -125,7 +125,7 @@ namespace DomainJoin.Tests
         }
 
         [Fact]
-        public void Job08_ProxyCarriesTheDirectoryServiceCall()
+        public void ProxyCarriesTheDirectoryServiceCall()
         {
             var exe = standIns.Install("proxied", "http://directory.test:" + standIns.Port + "/");
             var listener = new TcpListener(IPAddress.Loopback, 0);
@@ -165,7 +165,7 @@ namespace DomainJoin.Tests
         }
 
         [Fact]
-        public void Job09_PluginLogsIntoLogDir()
+        public void PluginLogsIntoLogDir()
         {
             var run = standIns.Run(StandIns.Join, domain: StandIns.DirectoryName);
 
@@ -174,10 +174,10 @@ namespace DomainJoin.Tests
         }
 
         [Fact]
-        public async Task Job10_HardStopDuringApplyCancelsAndRollsBack()
+        public async Task HardStopDuringApplyCancelsAndRollsBack()
         {
             var helper = new HelperDouble();
-            var policy = new PluginStopPolicy(LogFactory.GetLogger(typeof(JobTests)));
+            var policy = new PluginStopPolicy(LogFactory.GetLogger(typeof(ProgramTests)));
             helper.Evaluating = () =>
             {
                 helper.Entered.Set();
@@ -198,7 +198,7 @@ namespace DomainJoin.Tests
         }
 
         [Fact]
-        public void Job11_StartsFromTheExeAlone()
+        public void StartsFromTheExeAlone()
         {
             var exe = standIns.Install("alone", "http://127.0.0.1:" + standIns.Port + "/", "DomainJoin.exe", "DomainJoin.exe.config",
                 "NLog.config", "NLog.dll", "DnsClient.dll", "System.Buffers.dll", "System.Management.dll");
